@@ -1,0 +1,18 @@
+using System;
+using System.Web;
+using System.Web.Caching;
+using System.Web.UI;
+using System.Web.UI.HtmlControls;
+using System.Web.UI.WebControls;
+using WeChatProc.ForCYT;
+namespace WeChatWeb.WeChatMallIntroduction
+{
+    public partial class StoreDetailNew : BasePage
+    {
+        protected System.Web.UI.HtmlControls.HtmlForm form1;
+
+        protected void Page_Load(object sender, EventArgs e)
+        {
+        }
+    }
+}

@@ -1,0 +1,348 @@
+namespace WeChatWeb
+{
+    using BravaLia.Pub;
+    using Newtonsoft.Json;
+    using System;
+    using System.Collections;
+    using System.Configuration;
+    using System.IO;
+    using System.Text;
+    using System.Web;
+    using System.Xml;
+    using WeChatProc;
+    using WeChatProc.CrmBaseClass;
+    using WeChatProc.WeChatMsg;
+
+    /// <summary>
+    /// WeChatPayCodeInformation 的摘要说明
+    /// </summary>
+    public class WeChatPayCodeInformation : IHttpHandler
+    {
+
+        
+
+        #region 写日志
+        //写日志
+        public void WriteDataLog(string sb)
+        {
+            // Appends to the daily "Paylog" file in the folder set by log.message; a null message
+            // is written as empty text.
+            DateTime dtMsg = DateTime.Now;
+
+            DateTime dtnow = DateTime.Now;
+            DailyLogFileWriter mWriter = new DailyLogFileWriter(ConfigurationManager.AppSettings["log.message"], "Paylog");
+            mWriter.Write(dtnow.ToString("yyyy-MM-dd"), sb == null ? "" : sb);
+            mWriter.Close();
+        }
+
+        //写错误日志
+        public void WriteErrorLog(string sb)
+        {
+            // Works like WriteDataLog, but writes to the daily "Payerrorlog" file.
+            DateTime dtMsg = DateTime.Now;
+
+            DateTime dtnow = DateTime.Now;
+
+            DailyLogFileWriter mWriter = new DailyLogFileWriter(ConfigurationManager.AppSettings["log.message"], "Payerrorlog");
+            mWriter.Write(dtnow.ToString("yyyy-MM-dd"), sb == null ? "" : sb);
+            mWriter.Close();
+        }
+        #endregion
+
+        /// <summary>
+        /// Handles a code-coupon payment notice: verify it, pass it on, then answer the sender in
+        /// the same XML form.
+        /// </summary>
+        public void ProcessRequest(HttpContext context)
+        {
+            // A GET answers with fixed text, so the address can be checked from a browser.
+            if (context.Request.HttpMethod.Equals("GET"))
+            {
+                context.Response.Write("响应成功！");
+                return;
+            }
+
+            if (!context.Request.HttpMethod.Equals("POST"))
+            {
+                return;
+            }
+
+            // Bodies under 20 bytes get an empty reply and are never logged.
+            if (context.Request.ContentLength < 20)
+            {
+                return;
+            }
+
+
+            DateTime dtBegin = DateTime.Now;
+
+            StreamReader str = new StreamReader(context.Request.InputStream);
+            string strRec = str.ReadToEnd();
+
+            // The raw body is logged before parsing, so it is kept even if parsing throws.
+            WriteDataLog("getXML:" + strRec + "\r\n");
+
+            WxPayAPI.WxPayData DateConvert = new WxPayAPI.WxPayData();
+            DateConvert.FromXml(strRec);
+            DateTime dtFormat = DateTime.Now;
+
+            SendWeChatPayMassageData payDate = new SendWeChatPayMassageData();
+            // The XML goes to JSON and then to the data class. Elements map to fields by name, and
+            // unknown elements are dropped.
+            payDate = JsonConvert.DeserializeObject<SendWeChatPayMassageData>(DateConvert.ToJson());
+
+            //验签
+            string respXml = string.Empty;
+            string errMsg = string.Empty;
+
+            // All three checks must pass for the notice to be forwarded. Otherwise respXml stays
+            // empty and the sender gets an empty body.
+            if (payDate.return_code == "SUCCESS"
+                && payDate.appid == ConfigurationManager.AppSettings["appId"]
+                && payDate.sign == GetSignature(payDate))
+            {
+
+                SendWXPayMassage(payDate, out respXml);
+            }
+
+            if (errMsg.Length > 0)
+            {
+                respXml = SpellFailXml("serverproc", errMsg);
+            }
+
+
+            StringBuilder sb = new StringBuilder();
+            sb.Append(respXml);
+            // Encoding.Default is the server's ANSI code page, not UTF-8.
+            byte[] bs = System.Text.Encoding.Default.GetBytes(sb.ToString());
+            Stream outStream = context.Response.OutputStream;
+            outStream.Write(bs, 0, bs.Length);
+            outStream.Flush();
+
+            DateTime dtEnd = DateTime.Now;
+            sb.Length = 0;
+            // The log ends with parse time, then total time. Begin .000, parsed .015 and end .250
+            // give ", 15, 250 ms".
+            sb.Append("\r\n begin ").Append(dtBegin.ToString("yyyy-MM-dd HH:mm:ss.fff")).Append(", ").Append(context.Request.UserHostAddress);
+            sb.Append("\r\n").Append(strRec);
+            sb.Append("\r\n").Append(respXml);
+            sb.Append("\r\n end ").Append(dtEnd.ToString("yyyy-MM-dd HH:mm:ss.fff"));
+            sb.Append(", ").Append(dtFormat.Subtract(dtBegin).TotalMilliseconds.ToString("f0"));
+            sb.Append(", ").Append(dtEnd.Subtract(dtBegin).TotalMilliseconds.ToString("f0")).Append(" ms");
+            sb.Append("\r\n");
+
+            WriteDataLog(sb.ToString());
+
+            
+        }
+
+        #region 发送微信支付消息数据
+        /// <summary>
+        /// Passes the notice to the internal submitBuyCodeCouponPay method and builds the reply for
+        /// the payment platform from the outcome.
+        /// </summary>
+        private void SendWXPayMassage(SendWeChatPayMassageData reqXml, out string respXml)
+        {
+            respXml = string.Empty;
+            string reqMsg = string.Empty;
+            string payid = string.Empty;
+            string nonceStr = string.Empty;
+
+            string mchPayUrl = string.Concat(ConfigurationManager.AppSettings["interfaceUrlToWechat"], @"WeChat.submitBuyCodeCouponPay");
+
+             string PrepayIdXml = string.Empty;
+            WeChatPayCouponCon weChatPayCouponCon = new WeChatPayCouponCon();
+            // The notice's out_trade_no serves as the coupon code.
+            weChatPayCouponCon.code = reqXml.out_trade_no;
+
+            AppHtml5Interface appHtml5Inter = new AppHtml5Interface();
+
+            WeChatPayProc.GetPostMsg(weChatPayCouponCon, string.Empty, reqXml.openid, ref appHtml5Inter);
+            PrepayIdXml = JsonConvert.SerializeObject(appHtml5Inter);
+
+            string strResXML = String.Empty;
+            bool success = CommonFunction.SendHttpPostRequest(ref reqMsg, mchPayUrl, PrepayIdXml, ref strResXML);
+            CrmAppInterface crmHtml5Inter = new CrmAppInterface();
+            crmHtml5Inter = JsonConvert.DeserializeObject<CrmAppInterface>(strResXML);
+            respXml = "<xml>";
+            // The reply depends only on the flag from SendHttpPostRequest. The parsed internal
+            // reply is read only on the failure path.
+            if (success)
+            {
+                respXml += "<return_code><![CDATA[SUCCESS]]></return_code>";
+                respXml += "<return_msg><![CDATA[OK]]></return_msg>";
+            }
+            else
+            {
+                respXml += "<return_code><![CDATA[FAIL]]></return_code>";
+                // On failure, the message joins the post error text with the internal reply's
+                // info.
+                respXml += "<return_msg><![CDATA[" + reqMsg + crmHtml5Inter.info + "]]></return_msg>";
+            }
+            respXml += "</xml>";
+
+        }
+        #endregion
+
+        #region 拼装FAIL回报交易侧XML文档
+        /// <summary>
+        /// Builds a bfwx_resp document with a success="N" attribute and fail_type and message
+        /// children, returned as a string.
+        /// </summary>
+        private string SpellFailXml(string failType, string msg)
+        {
+            XmlDocument xd = new XmlDocument();
+            XmlDeclaration dd = xd.CreateXmlDeclaration("1.0", "GBK", null);
+            xd.AppendChild(dd);
+
+            XmlNode dataf = xd.CreateElement("bfwx_resp");
+            xd.AppendChild(dataf);
+
+            XmlUtils.SetAttributeValue(xd, dataf, "success", "N");
+            XmlUtils.AppendChildTextNode(xd, dataf, "fail_type", failType);
+            XmlUtils.AppendChildTextNode(xd, dataf, "message", msg);
+
+            return xd.OuterXml;
+        }
+        #endregion
+
+
+
+        #region 验签
+        /// <summary>
+        /// Signs the sixteen listed fields with the merchant KEY. The sorted "name=value" pairs are
+        /// joined by "&amp;", then "&amp;key=" and the key are appended, and the whole is hashed
+        /// with MD5. Unlisted fields, and sign itself, stay out.
+        /// </summary>
+        private static string GetSignature(SendWeChatPayMassageData payDate)
+        {
+            try
+            {
+                return GetMD5String(formatParameters(new Hashtable{
+                        {"appid",payDate.appid},
+                        {"attach",payDate.attach},
+                        {"bank_type",payDate.bank_type},
+                        {"cash_fee",payDate.cash_fee},
+                        {"fee_type",payDate.fee_type},
+                        {"is_subscribe",payDate.is_subscribe},
+                        {"mch_id",payDate.mch_id},
+                        {"nonce_str",payDate.nonce_str},
+                        {"openid",payDate.openid},
+                        {"out_trade_no",payDate.out_trade_no},
+                        {"result_code",payDate.result_code},
+                        {"return_code",payDate.return_code},
+                        {"time_end",payDate.time_end},
+                        {"total_fee",payDate.total_fee},
+                        {"trade_type",payDate.trade_type},
+                        {"transaction_id",payDate.transaction_id},
+                        
+                    },true) + "&key=" + ConfigurationManager.AppSettings["KEY"]);
+            }
+            catch (System.Exception ex)
+            {
+                return string.Empty;
+
+            }
+        }
+
+
+        private static string GetMD5String(string source)
+        {
+            // Yields uppercase hex, so a notice's sign must be uppercase to compare equal.
+            return System.Web.Security.FormsAuthentication.HashPasswordForStoringInConfigFile(source, "MD5");
+        }
+
+        /// <summary>
+        /// Joins lower-cased names with their values in key order. For example, {b:"2", a:"1"}
+        /// gives "a=1&amp;b=2", and an empty table gives "". A null value adds "name=".
+        /// </summary>
+        public static string formatParameters(Hashtable parameters, bool encode)
+        {
+            StringBuilder builder = new StringBuilder();
+            // Hashtable order is not defined, so the keys are sorted to give a stable string.
+            ArrayList akeys = new ArrayList(parameters.Keys);
+            akeys.Sort();
+            foreach (string k in akeys)
+            {
+                string v = (string)parameters[k];
+                builder.Append(k.ToLower() + "=" + v + "&");
+            }
+            if (builder.Length > 0)
+            {
+                builder.Remove(builder.Length - 1, 1);
+            }
+            return builder.ToString();
+        }
+        #endregion
+
+
+        /// <summary>
+        /// A false value makes each request get a new handler instance.
+        /// </summary>
+        public bool IsReusable
+        {
+            get
+            {
+                return false;
+            }
+        }
+
+    }
+
+    /// <summary>
+    /// Field names equal the notice's XML element names, which the JSON mapping relies on. Elements
+    /// that are absent leave their field as an empty string.
+    /// </summary>
+    public class SendWeChatPayMassageData
+    {
+        public string appid = string.Empty;
+        public string attach = string.Empty;
+        public string bank_type = string.Empty;
+        public string cash_fee = string.Empty;
+        public string fee_type = string.Empty;
+        public string is_subscribe = string.Empty;
+        public string mch_id = string.Empty;
+        public string nonce_str = string.Empty;
+        public string openid = string.Empty;
+        public string out_trade_no = string.Empty;
+        public string result_code = string.Empty;
+        public string return_code = string.Empty;
+        public string sign = string.Empty;
+        public string time_end = string.Empty;
+        public string total_fee = string.Empty;
+        public string trade_type = string.Empty;
+        public string transaction_id = string.Empty;
+
+        public void Log(StringBuilder sb)
+        {
+            sb.Append("( appid=").Append(this.appid);
+            sb.Append(",attach=").Append(this.attach);
+            sb.Append(",bank_type=").Append(this.bank_type);
+            sb.Append(",cash_fee=").Append(this.cash_fee);
+            sb.Append(",fee_type=").Append(this.fee_type);
+            sb.Append(",is_subscribe=").Append(this.is_subscribe);
+            sb.Append(",mch_id=").Append(this.mch_id);
+            sb.Append(",nonce_str=").Append(this.nonce_str);
+            sb.Append(",openid=").Append(this.openid);
+            sb.Append(",out_trade_no=").Append(this.out_trade_no);
+            sb.Append(",result_code=").Append(this.result_code);
+            sb.Append(",return_code=").Append(this.return_code);
+            sb.Append(",sign=").Append(this.sign);
+            sb.Append(",time_end=").Append(this.time_end);
+            sb.Append(",trade_type=").Append(this.trade_type);
+            sb.Append(",transaction_id=").Append(this.transaction_id);
+            sb.Append(" )");
+        }
+    }
+
+    public class WeChatPayCouponCon
+    {
+        public string code { get; set; }
+
+        public WeChatPayCouponCon()
+        {
+            this.code = string.Empty;
+
+        }
+    }
+}

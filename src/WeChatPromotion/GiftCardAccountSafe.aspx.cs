@@ -1,0 +1,21 @@
+using System;
+using System.Web;
+using System.Web.UI;
+using System.Web.UI.HtmlControls;
+using System.Web.UI.WebControls;
+
+namespace WeChatWeb.WeChatPromotion
+{
+    public partial class GiftCardAccountSafe : System.Web.UI.Page
+    {
+        protected HtmlForm form1;
+
+        /// <summary>
+        /// Derives from Page, not BasePage, so no BasePage handling runs here.
+        /// </summary>
+        protected void Page_Load(object sender, EventArgs e)
+        {
+
+        }
+    }
+}

@@ -1,0 +1,33 @@
+using System;
+using System.Web;
+using System.Web.UI;
+using System.Web.UI.HtmlControls;
+using System.Web.UI.WebControls;
+using WeChatProc;
+using cyWebProcurementProc;
+using cyWebPurchasePublic;
+using cyWebProcurementPublic;
+using cyWebProcurementPublic.Entity.YHQ;
+using BillMachineMThd.WXYHQMThd;
+using cyWebProcurementPublic.Public;
+using BillMachineMThd.WXYHQMThd.WXYHKProc;
+using cyBillMachinePursache.WXWebInterface;
+using WZCustomControl;
+using cyVOPublic.Public;
+using WeChatProc.CouponsProc;
+using WeChatPageCommon;
+using Newtonsoft.Json.Linq;
+using Newtonsoft.Json;
+
+namespace WeChatWeb.WeChatPromotion
+{
+    public class WeChatCodeCouponListNew : BasePage
+    {
+        protected HtmlForm form1;
+
+        protected void Page_Load(object sender, EventArgs e)
+        {
+            
+        }
+    }
+}
