@@ -9,9 +9,8 @@ using System.Xml.Serialization;
 
 using WeChatProc.WeChatMsg;
 using WeChatProc;
-using WeChatConfiguration;
  
-using ChangYi.Pub;
+using BravaLia.Pub;
 using System.Configuration;
 
 namespace WeChatWeb

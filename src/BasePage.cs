@@ -91,7 +91,7 @@ public class BasePage : Page
 
         if (Convert.ToBoolean(System.Configuration.ConfigurationManager.AppSettings["Test"]) == true)
         {
-           ChangYi.Pub.LogFileReader LR = new ChangYi.Pub.LogFileReader();
+           BravaLia.Pub.LogFileReader LR = new BravaLia.Pub.LogFileReader();
            string path1 = System.Web.HttpContext.Current.Server.MapPath("/WeChatData/");
            string alllogstring = LR.readFilestr_GB2312(path1 + "ListOfWhiteListPersonnel.TXT");
            bool ret = false;
@@ -138,7 +138,7 @@ public class BasePage : Page
     public static void  WriteErrorLog(string sb)
     {
         DateTime endtime = DateTime.Now;
-        ChangYi.Pub.DailyLogFileWriter dl_log = new ChangYi.Pub.DailyLogFileWriter(ConfigurationManager.AppSettings["log.path"], "errorlog");
+        BravaLia.Pub.DailyLogFileWriter dl_log = new BravaLia.Pub.DailyLogFileWriter(ConfigurationManager.AppSettings["log.path"], "errorlog");
         dl_log.Write(endtime.ToString("yyyy-MM-dd"), sb ?? "");
         dl_log.Close();
     }

@@ -12,9 +12,8 @@ using System.Xml.Serialization;
 
 using WeChatProc.WeChatMsg;
 using WeChatProc;
-using WeChatConfiguration;
  
-using ChangYi.Pub;
+using BravaLia.Pub;
 using System.Configuration;
 
 namespace WeChatWeb
@@ -28,21 +27,21 @@ namespace WeChatWeb
         public void writedatalogBD(string sb)
         {
             DateTime endtime = DateTime.Now;
-            ChangYi.Pub.DailyLogFileWriter dl_log = new ChangYi.Pub.DailyLogFileWriter(ConfigurationManager.AppSettings["log.path"], "datalogWeChatInterface");
+            BravaLia.Pub.DailyLogFileWriter dl_log = new BravaLia.Pub.DailyLogFileWriter(ConfigurationManager.AppSettings["log.path"], "datalogWeChatInterface");
             dl_log.Write(endtime.ToString("yyyy-MM-dd"), sb ?? "");
             dl_log.Close();
         }
         public void writedatalog(string sb)
         {
             DateTime endtime = DateTime.Now;
-            ChangYi.Pub.DailyLogFileWriter dl_log = new ChangYi.Pub.DailyLogFileWriter(ConfigurationManager.AppSettings["log.path"], "datalog");
+            BravaLia.Pub.DailyLogFileWriter dl_log = new BravaLia.Pub.DailyLogFileWriter(ConfigurationManager.AppSettings["log.path"], "datalog");
             dl_log.Write(endtime.ToString("yyyy-MM-dd"), sb ?? "");
             dl_log.Close();
         }
         public void writeerrorlog(string sb)
         {
             DateTime endtime = DateTime.Now;
-            ChangYi.Pub.DailyLogFileWriter dl_log = new ChangYi.Pub.DailyLogFileWriter(ConfigurationManager.AppSettings["log.path"], "errorlog");
+            BravaLia.Pub.DailyLogFileWriter dl_log = new BravaLia.Pub.DailyLogFileWriter(ConfigurationManager.AppSettings["log.path"], "errorlog");
             dl_log.Write(endtime.ToString("yyyy-MM-dd"), sb ?? "");
             dl_log.Close();
         }

@@ -9,9 +9,8 @@ using System.Xml.Serialization;
 
 using WeChatProc.WeChatMsg;
 using WeChatProc;
-using WeChatConfiguration;
  
-using ChangYi.Pub;
+using BravaLia.Pub;
 using System.Configuration;
 
 namespace WeChatWeb
@@ -30,14 +29,14 @@ namespace WeChatWeb
         public void writedatalog(string sb)
         {
             DateTime endtime = DateTime.Now;
-            ChangYi.Pub.DailyLogFileWriter dl_log = new ChangYi.Pub.DailyLogFileWriter(ConfigurationManager.AppSettings["log.release"], "datalog");
+            BravaLia.Pub.DailyLogFileWriter dl_log = new BravaLia.Pub.DailyLogFileWriter(ConfigurationManager.AppSettings["log.release"], "datalog");
             dl_log.Write(endtime.ToString("yyyy-MM-dd"), sb ?? "");
             dl_log.Close();
         }
         public void writeerrorlog(string sb)
         {
             DateTime endtime = DateTime.Now;
-            ChangYi.Pub.DailyLogFileWriter dl_log = new ChangYi.Pub.DailyLogFileWriter(ConfigurationManager.AppSettings["log.release"], "errorlog");
+            BravaLia.Pub.DailyLogFileWriter dl_log = new BravaLia.Pub.DailyLogFileWriter(ConfigurationManager.AppSettings["log.release"], "errorlog");
             dl_log.Write(endtime.ToString("yyyy-MM-dd"), sb ?? "");
             dl_log.Close();
         }

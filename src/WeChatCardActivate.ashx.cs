@@ -4,6 +4,7 @@ using System.Web;
 using System.Configuration;
 using System.Security.Cryptography.X509Certificates;
 using WeChatProc;
+using CrmBaseClass = WeChatProc.CrmBaseClass;
 using BravaLia.Pub;
 using Newtonsoft.Json;
 

@@ -161,7 +161,7 @@ namespace WeChatWeb
                 return retResult;
 
             //获取openid
-            string requestStr = "https://api.weixin.qq.com/sns/oauth2/access_token?appid=" + appid +
+            string requestStr = System.Configuration.ConfigurationManager.AppSettings["wxApiUrl"] + "sns/oauth2/access_token?appid=" + appid +
                 "&secret=" + appsecret + "&code=" + tpcode + "&grant_type=authorization_code";
             string respStr = string.Empty;
 
@@ -189,7 +189,7 @@ namespace WeChatWeb
             msg = string.Empty;
             userScopeInfo = null;
             //获取unionid
-            string requestStr = "https://api.weixin.qq.com/sns/userinfo?access_token=" + access_token +
+            string requestStr = System.Configuration.ConfigurationManager.AppSettings["wxApiUrl"] + "sns/userinfo?access_token=" + access_token +
                 "&openid=" + openid + "&lang=zh_CN";
 
             retResult = WeChatProc.CommonFunction.SendHttpGetRequest(ref msg, requestStr, ref respStr);

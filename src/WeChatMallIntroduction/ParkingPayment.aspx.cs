@@ -11,7 +11,6 @@ using System.Web.Services;
 using System.Web.Script.Serialization;
 
 using WeChatProc;
-using DraveNix;
 using WeChatWeb.WeChatPromotion;
 
 namespace WeChatWeb.WeChatMallIntroduction

@@ -9,7 +9,6 @@ using System.Web.UI.WebControls.WebParts;
 using System.Web.Services;
 using System.Web.Script.Serialization;
 using WeChatProc;
-using DraveNix;
 using WeChatWeb.WeChatPromotion;
 
 namespace WeChatWeb.WeChatMallIntroduction

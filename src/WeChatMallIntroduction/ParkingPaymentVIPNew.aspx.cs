@@ -8,7 +8,6 @@ using System.Web.UI.WebControls.WebParts;
 using System.Web.Services;
 using System.Web.Script.Serialization;
 using WeChatProc;
-using DraveNix;
 using WeChatWeb.WeChatPromotion;
 using BravaLia.Pub;
 

@@ -4,7 +4,6 @@ using System.Web.Caching;
 using System.Web.UI;
 using System.Web.UI.HtmlControls;
 using System.Web.UI.WebControls;
-using WeChatProc.ForCYT;
 namespace WeChatWeb.WeChatMallIntroduction
 {
     public partial class StoreDetailNew : BasePage

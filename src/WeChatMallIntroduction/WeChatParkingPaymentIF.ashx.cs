@@ -81,7 +81,7 @@ namespace WeChatWeb.WeChatMallIntroduction
                                 if (context.Request["code"] != "" && context.Request["code"] != null)
                                 {
                                     brandCode = context.Request["code"].ToString();
-                                    flag = WeChatPayProc.Runcxdd2(ref msg, ref orderBack, null, brandCode);
+                                    flag = WeChatPayProc.Runcxdd2(out msg, out orderBack, null, brandCode);
                                 }
 
                                 if (flag)
@@ -106,7 +106,7 @@ namespace WeChatWeb.WeChatMallIntroduction
                                 {
                                     backMoney = context.Request["code"].ToString();
                                     money = context.Request["money"].ToString();
-                                    flag = WeChatPayProc.BackMoney(ref msg, backMoney, userName, userId, money);
+                                    flag = WeChatPayProc.BackMoney(out msg, backMoney, userName, userId, money);
                                 }
 
                                 if (flag)
@@ -169,7 +169,7 @@ namespace WeChatWeb.WeChatMallIntroduction
                                 PayUnifiedorder payPUO2 = new PayUnifiedorder();
                                 payPUO2 = Newtonsoft.Json.JsonConvert.DeserializeObject<PayUnifiedorder>(str);
 
-                                if (WeChatPayProc.GetPayUnifiedorderCode(ref msg, ref error, ref unifiedorder2, userName, userId, payPUO2))
+                                if (WeChatPayProc.GetPayUnifiedorderCode(out msg, out error, out unifiedorder2, userName, userId, payPUO2))
                                 {
                                     result.errCode = 0;
                                     result.errMessage = "";

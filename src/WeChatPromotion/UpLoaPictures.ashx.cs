@@ -34,8 +34,8 @@ namespace WeChatWeb.WeChatPromotion
             String astrict = "Jifen";//文件名
             HttpPostedFile httpPost = context.Request.Files[0];
             var wordpath = context.Server.MapPath("~"); 
-            var savepath = wordpath + "\\point\\";
-            var savepath2 = wordpath + "\\point2\\";
+            var savepath = wordpath + "/point/";
+            var savepath2 = wordpath + "/point2/";
 
             if (httpPost != null && httpPost.ContentLength > 0)
             {

@@ -1,13 +1,8 @@
-using BravaLia.UploadFile;
-using cyVOPublic.Public;
-using cyWebProcurementPublic;
 using Newtonsoft.Json;
 using System;
 using System.Web;
 using System.Web.SessionState;
-using WeChatWeb.OfflineLogin;
 using WeChatProc;
-using BravaLia.UploadFile;
 
 namespace WeChatWeb.WeChatPromotion
 {

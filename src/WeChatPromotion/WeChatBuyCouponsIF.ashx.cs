@@ -1,11 +1,3 @@
-using BillMachineMThd;
-using BillMachineMThd.WXSMThd;
-using cyBillMachinePursache.WXWebInterface;
-using cyVOPublic.Public;
-using cyWebProcurementPublic;
-using cyWebProcurementPublic.Entity.YHQ;
-using cyWebPurchasePublic;
-using cyWebPurchasePubMthd.WX;
 using Newtonsoft.Json;
 using System;
 using System.Configuration;
@@ -13,15 +5,9 @@ using System.Text;
 using System.Web;
 using System.IO;
 using WeChatProc;
+using WeChatMsg = WeChatProc.WeChatMsg;
 using Newtonsoft.Json.Linq;
-using cyWebProcurementPublic.Public;
-using cyWebPurchasePublic.CardProc;
-using WeChatPageCommon;
-using WeChatProc.CouponsProc;
 using BravaLia.Pub;
-using BillMachineMThd.WXYHQMThd;
-using cyWebProcurementProc;
-using BillMachineMThd.WXYHQMThd.WXYHKProc;
 
 
 namespace WeChatWeb.WeChatPromotion

@@ -3,17 +3,7 @@ using System.Web;
 using System.Web.UI;
 using System.Web.UI.HtmlControls;
 using System.Web.UI.WebControls;
-using cyWebPurchasePublic;
 using WeChatProc;
-using cyWebPurchasePubMthd.WX;
-using cyWebProcurementPublic;
-using cyWebProcurementPublic.Public;
-using cyBillMachinePursache.WXWebInterface;
-using BillMachineMThd.WXYHQMThd;
-using WZCustomControl;
-using BillMachineMThd.WXYHQMThd.WXYHKProc;
-using cyWebProcurementProc;
-using cyWebProcurementPublic.Entity.YHQ;
 
 namespace WeChatWeb.WeChatPromotion
 {

@@ -4,18 +4,6 @@ using System.Web.UI;
 using System.Web.UI.HtmlControls;
 using System.Web.UI.WebControls;
 using WeChatProc;
-using cyWebProcurementProc;
-using cyWebPurchasePublic;
-using cyWebProcurementPublic;
-using cyWebProcurementPublic.Entity.YHQ;
-using BillMachineMThd.WXYHQMThd;
-using cyWebProcurementPublic.Public;
-using BillMachineMThd.WXYHQMThd.WXYHKProc;
-using cyBillMachinePursache.WXWebInterface;
-using WZCustomControl;
-using cyVOPublic.Public;
-using WeChatProc.CouponsProc;
-using WeChatPageCommon;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
 

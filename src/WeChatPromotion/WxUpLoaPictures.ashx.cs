@@ -117,11 +117,11 @@ namespace WeChatWeb.WeChatPromotion
             httpImgUrl = string.Empty;
             msg = string.Empty;
             //请求微信图片
-            string url1 = "https://api.weixin.qq.com/cgi-bin/media/get?access_token=" + access_token + "&media_id=" + mediaId;
+            string url1 = ConfigurationManager.AppSettings["wxApiUrl"] + "cgi-bin/media/get?access_token=" + access_token + "&media_id=" + mediaId;
             string Plato = "Jifen";
             string str = HttpContext.Current.Server.MapPath("~");
-            string filePath = str + "\\point\\";
-            string zipfilePath = str + "\\point2\\";
+            string filePath = str + "/point/";
+            string zipfilePath = str + "/point2/";
             string extension = ".jpg";
             System.Net.WebClient down = null;
             try

@@ -12,9 +12,8 @@ using System.Xml.Serialization;
 
 using WeChatProc.WeChatMsg;
 using WeChatProc;
-using WeChatConfiguration;
  
-using ChangYi.Pub;
+using BravaLia.Pub;
 using System.Configuration;
 
 namespace WXCRM.WX_WEB
@@ -36,7 +35,7 @@ namespace WXCRM.WX_WEB
             DateTime endtime = DateTime.Now;
             logStr.Append("\r\n").Append(starttime.ToString("yyyy-MM-dd HH:mm:ss.fff")).Append(" Response error, ").Append(starttime.Subtract(endtime).Milliseconds).Append(" ms:");
             logStr.Append("\r\n    ").Append(e);
-            ChangYi.Pub.DailyLogFileWriter dl_log = new ChangYi.Pub.DailyLogFileWriter(ConfigurationManager.AppSettings["log.path"], "WX_WebError");
+            BravaLia.Pub.DailyLogFileWriter dl_log = new BravaLia.Pub.DailyLogFileWriter(ConfigurationManager.AppSettings["log.path"], "WX_WebError");
             dl_log.Write(endtime.ToString("yyyy-MM-dd"), logStr.ToString());
             dl_log.Close();
         }
@@ -47,7 +46,7 @@ namespace WXCRM.WX_WEB
             logStr.Append("\r\n-->Start").Append(starttime.ToString("yyyy-MM-dd HH:mm:ss.fff")).Append(" Response error, ").Append(starttime.Subtract(endtime).Milliseconds).Append(" ms:");
             logStr.Append("\r\n-->").Append(e);
             logStr.Append("\r\n-->End");
-            ChangYi.Pub.DailyLogFileWriter dl_log = new ChangYi.Pub.DailyLogFileWriter(ConfigurationManager.AppSettings["log.path"], "WX_WebLog");
+            BravaLia.Pub.DailyLogFileWriter dl_log = new BravaLia.Pub.DailyLogFileWriter(ConfigurationManager.AppSettings["log.path"], "WX_WebLog");
             dl_log.Write(endtime.ToString("yyyy-MM-dd"), logStr.ToString());
             dl_log.Close();
         }
