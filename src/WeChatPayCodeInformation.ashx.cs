@@ -177,7 +177,7 @@ namespace WeChatWeb
                 respXml += "<return_code><![CDATA[FAIL]]></return_code>";
                 // On failure, the message joins the post error text with the internal reply's
                 // info.
-                respXml += "<return_msg><![CDATA[" + reqMsg + crmHtml5Inter.info + "]]></return_msg>";
+                respXml += "<return_msg><![CDATA[" + reqMsg + crmHtml5Inter?.info + "]]></return_msg>";
             }
             respXml += "</xml>";
 

@@ -40,6 +40,8 @@ namespace WeChatProc
 
         public static string Get_POST_Str(HttpContext context)
         {
+            if (context.Request.InputStream.CanSeek)
+                context.Request.InputStream.Position = 0;
             using (StreamReader reader = new StreamReader(context.Request.InputStream, Encoding.UTF8))
             {
                 return reader.ReadToEnd();
