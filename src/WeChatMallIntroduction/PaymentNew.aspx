@@ -1,0 +1,10 @@
+<%@ Page Language="C#" AutoEventWireup="true" CodeBehind="PaymentNew.aspx.cs" Inherits="WeChatWeb.WeChatMallIntroduction.PaymentNew" %>
+<!DOCTYPE html>
+<html>
+<head runat="server">
+    <title><%= V_ZYTIT %></title>
+</head>
+<body>
+    <form id="form1" runat="server"></form>
+</body>
+</html>

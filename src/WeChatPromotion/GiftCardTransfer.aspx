@@ -1,0 +1,10 @@
+<%@ Page Language="C#" AutoEventWireup="true" CodeBehind="GiftCardTransfer.aspx.cs" Inherits="WeChatWeb.WeChatPromotion.GiftCardTransfer" %>
+<!DOCTYPE html>
+<html>
+<head runat="server">
+    <title><%= V_ZYTIT %></title>
+</head>
+<body>
+    <form id="form1" runat="server"></form>
+</body>
+</html>

@@ -1,0 +1,10 @@
+<%@ Page Language="C#" AutoEventWireup="true" CodeBehind="WeChatBuyCouponsRefound.aspx.cs" Inherits="WeChatWeb.WeChatPromotion.WeChatBuyCouponsRefound" %>
+<!DOCTYPE html>
+<html>
+<head id="Head1" runat="server">
+    <title><%= V_ZYTIT %></title>
+</head>
+<body>
+    <form id="form1" runat="server"></form>
+</body>
+</html>
