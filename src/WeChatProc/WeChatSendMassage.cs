@@ -137,38 +137,16 @@ namespace WeChatProc
         public static bool GetOpenid(ref string err, ref string openid, GetOpenidData data)
         {
             WxPayAPI.WxPayData request = new WxPayAPI.WxPayData();
-            request.SetValue("appid", ConfigurationManager.AppSettings["appId"]);
             request.SetValue("mch_id", data.mch_id);
             request.SetValue("auth_code", data.auth_code);
-            request.SetValue("nonce_str", WeChatApi.NewNonce());
-            request.SetValue("sign", request.MakeSign());
-            string text = string.Empty;
-            if (!CommonFunction.SendHttpPostRequest(ref err, ConfigurationManager.AppSettings["wxPayUrl"] + "tools/authcodetoopenid", request.ToXml(), ref text))
+            string text;
+            WxPayAPI.WxPayData reply;
+            if (!WeChatMsg.WeChatPayProc.Call(out err, out text, "tools/authcodetoopenid", request, null, out reply))
                 return false;
-            WxPayAPI.WxPayData reply = new WxPayAPI.WxPayData();
-            try
-            {
-                reply.FromXml(text);
-            }
-            catch (Exception)
-            {
-                err = text;
-                return false;
-            }
-            if (reply.GetValue("return_code") != "SUCCESS")
-                err = reply.GetValue("return_msg");
-            else if (reply.GetValue("sign") != reply.MakeSign())
-                err = "签名错误";
-            else if (reply.GetValue("result_code") != "SUCCESS")
-                err = reply.GetValue("err_code_des").Length > 0 ? reply.GetValue("err_code_des") : reply.GetValue("err_code");
-            else if (reply.GetValue("openid").Length == 0)
-                err = "未返回openid";
-            else
-            {
-                openid = reply.GetValue("openid");
+            openid = reply.GetValue("openid");
+            if (openid.Length > 0)
                 return true;
-            }
-            CommonFunction.InterfaceLog.Error("GetOpenid", text);
+            err = "未返回openid";
             return false;
         }
 

@@ -224,17 +224,18 @@ namespace WeChatProc.WeChatMsg
         }
 
         /// <summary>
-        /// Adds appid, mch_id, nonce_str and sign, posts the XML to wxPayUrl + path and checks the
+        /// Adds appid, mch_id (unless given), nonce_str and sign, posts the XML to wxPayUrl + path and checks the
         /// reply: return_code, its sign, result_code. errMsg gets return_msg / err_code_des, text
         /// the raw reply when the call fails.
         /// </summary>
-        private static bool Call(out string errMsg, out string text, string path, WxPayData data, string certificatePath, out WxPayData reply)
+        internal static bool Call(out string errMsg, out string text, string path, WxPayData data, string certificatePath, out WxPayData reply)
         {
             errMsg = string.Empty;
             text = string.Empty;
             reply = new WxPayData();
             data.SetValue("appid", ConfigurationManager.AppSettings["appId"]);
-            data.SetValue("mch_id", ConfigurationManager.AppSettings["mch_id"]);
+            if (data.GetValue("mch_id").Length == 0)
+                data.SetValue("mch_id", ConfigurationManager.AppSettings["mch_id"]);
             data.SetValue("nonce_str", WeChatApi.NewNonce());
             data.SetValue("sign", data.MakeSign());
             string request = data.ToXml();
