@@ -32,9 +32,7 @@ public class CrmParkTests
 
     static string SaveMsgLog()
     {
-        var dir = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!File.Exists(Path.Combine(dir.FullName, "src", "Web.config"))) dir = dir.Parent;
-        var log = Path.Combine(dir.FullName, "src", Site.Setting("log.message"));
+        var log = Path.Combine(Site.Root, Site.Setting("log.message"));
         return string.Concat(Directory.GetFiles(log, "savemsg_*.log").Select(File.ReadAllText));
     }
 

@@ -130,10 +130,7 @@ public class PagesTests
     public async Task ApplicationStart_GetsTheAccessTokenAndLogsIt()
     {
         await Site.Get("WeChatUpdate.aspx");   // the site has started
-        var dir = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!File.Exists(Path.Combine(dir.FullName, "src", "Web.config")))
-            dir = dir.Parent;
-        var lines = Directory.GetFiles(Path.Combine(dir.FullName, "src", Site.Setting("log.path")), "BfLog_*.log").Order().SelectMany(File.ReadLines).ToList();
+        var lines = Directory.GetFiles(Path.Combine(Site.Root, Site.Setting("log.path")), "BfLog_*.log").Order().SelectMany(File.ReadLines).ToList();
         int start = lines.FindLastIndex(l => l.Contains(" INFO WeChatPlatform.InitiateData | "));
         Assert.EndsWith("access token ready", lines[start]);
         Assert.Contains(lines.Skip(start), l => l.EndsWith("INFO WeChatBackgroundProc | started"));

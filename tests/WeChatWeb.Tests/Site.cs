@@ -16,19 +16,22 @@ public static class Site
 
     public static readonly HttpClient Http = new(new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false }) { Timeout = TimeSpan.FromSeconds(120) };
 
-    static readonly Dictionary<string, string> settings = XDocument.Load(FindWebConfig())
+    /// <summary>The site root, src/ of this checkout.</summary>
+    public static readonly string Root = FindRoot();
+
+    static readonly Dictionary<string, string> settings = XDocument.Load(Path.Combine(Root, "Web.config"))
         .Descendants("appSettings").Elements("add")
         .ToDictionary(e => (string)e.Attribute("key"), e => (string)e.Attribute("value"));
 
     public static string Setting(string key) => settings[key];
 
-    static string FindWebConfig()
+    static string FindRoot()
     {
         for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir != null; dir = dir.Parent)
         {
-            string path = Path.Combine(dir.FullName, "src", "Web.config");
-            if (File.Exists(path))
-                return path;
+            string root = Path.Combine(dir.FullName, "src");
+            if (File.Exists(Path.Combine(root, "Web.config")))
+                return root;
         }
         throw new FileNotFoundException("src/Web.config");
     }

@@ -17,14 +17,6 @@ public class WeChatApiTests
 
     static string Unique(string prefix) => prefix + Guid.NewGuid().ToString("N")[..12];
 
-    static string SiteFile(string relative)
-    {
-        for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir != null; dir = dir.Parent)
-            if (File.Exists(Path.Combine(dir.FullName, "src", "Web.config")))
-                return Path.Combine(dir.FullName, "src", relative);
-        throw new DirectoryNotFoundException("src");
-    }
-
     static void AssertError(JsonNode r, string errMessage)
     {
         Assert.Equal(1000, (int)r["errCode"]);
@@ -50,7 +42,7 @@ public class WeChatApiTests
         var menu = "{\"button\":[{\"type\":\"click\",\"name\":\"" + name + "\",\"key\":\"K1\"}]}";
         Assert.Equal("ok", (string)(await Json("SaveWeChatData.ashx?func=SetMenuToWechat", menu))["result"]);
         Assert.Equal("ok", (string)(await Json("SaveWeChatData.ashx?func=SetMenu", ""))["result"]);
-        var saved = JsonNode.Parse(File.ReadAllText(SiteFile("WeChatData/MenuInfo.json")));
+        var saved = JsonNode.Parse(File.ReadAllText(Path.Combine(Site.Root, "WeChatData/MenuInfo.json")));
         Assert.Equal(name, (string)saved["button"][0]["name"]);
 
         AssertError(await Json("SaveWeChatData.ashx?func=SetMenuToWechat", "{\"button\":[]}"), "invalid button size");
@@ -66,7 +58,7 @@ public class WeChatApiTests
             + Site.Setting("appsecret") + "&code=" + code + "&grant_type=authorization_code");
         string openid = (string)JsonNode.Parse(token)["openid"];
         Assert.Equal("ok", (string)(await Json("SaveWeChatData.ashx?func=SetUserAttention", ""))["result"]);
-        var saved = JsonNode.Parse(File.ReadAllText(SiteFile("WeChatData/UserAttention.json"))).AsArray();
+        var saved = JsonNode.Parse(File.ReadAllText(Path.Combine(Site.Root, "WeChatData/UserAttention.json"))).AsArray();
         Assert.Contains(openid, saved.Select(x => (string)x));
     }
 
@@ -144,7 +136,7 @@ public class WeChatApiTests
         var body = "{\"OpenId\":\"" + openid + "\",\"CardCode\":\"V001\",\"StoreName\":\"Shop\",\"TimeShopping\":\"2024-05-01 10:00\",\"Sale\":\""
             + sale + "\",\"Cent\":\"12\",\"ValidCent\":\"300\",\"IsSaveMsg\":\"Y\"}";
         Assert.Equal("ok", (string)(await Json("WeChatAPPHandle.ashx?service=SendWXMESSAGE", body))["result"]);
-        var line = Directory.GetFiles(SiteFile("log/message"), "savemsg_*.log").SelectMany(File.ReadAllLines).Single(l => l.Contains(openid));
+        var line = Directory.GetFiles(Path.Combine(Site.Root, "log/message"), "savemsg_*.log").SelectMany(File.ReadAllLines).Single(l => l.Contains(openid));
         Assert.Matches("msgid:\\d+", line);
         Assert.Contains(Site.Setting("TemplateSale"), line);
         Assert.Contains(sale, line);
