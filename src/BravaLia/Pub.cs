@@ -16,16 +16,8 @@ namespace BravaLia.Pub
 
         public DailyLogFileWriter(string dir, string name)
         {
-            this.dir = SiteFolder(dir);
+            this.dir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, dir ?? "log");
             this.name = name;
-        }
-
-        /// <summary>
-        /// A folder as given, or under the site root when it is relative.
-        /// </summary>
-        public static string SiteFolder(string dir)
-        {
-            return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, dir ?? "log");
         }
 
         public void Write(string date, string text)
