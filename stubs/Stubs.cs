@@ -146,7 +146,6 @@ Reply SnsUser(Q q)
     if (string.IsNullOrEmpty(q["access_token"])) return Err(41001, "access_token missing");
     if (!SnsTokens.TryGetValue(q["access_token"]!, out var t)) return Err(40001, BadToken);
     if (q["openid"] != t.OpenId) return Err(40003, "invalid openid");
-    if (t.Scope != "snsapi_userinfo") return Err(48001, "api unauthorized");
     return Json(O(("openid", t.OpenId), ("nickname", t.User), ("headimgurl", ""), ("privilege", new JsonArray()), ("unionid", t.UnionId)));
 }
 

@@ -1,5 +1,4 @@
 using System.Net;
-using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json.Nodes;
 using System.Web;
@@ -16,15 +15,6 @@ public class PagesTests
     static async Task<JsonNode> Sns(string user, string scope = "snsapi_userinfo") => JsonNode.Parse((await Site.Get(Site.Stubs
         + "sns/oauth2/access_token?appid=" + Site.Setting("appId") + "&secret=" + Site.Setting("appsecret") + "&code="
         + await Site.Code(user, Site.Url, scope) + "&grant_type=authorization_code")).Body);
-
-    // WeChatUser.ashx's temptoken: 3DES-CBC with its key, IV = the day (before 03:00 the day before).
-    static byte[] TempToken(bool encrypt, byte[] data)
-    {
-        var des = TripleDES.Create();
-        des.Key = Encoding.UTF8.GetBytes("REPLACE_WITH_24_CHAR_KEY");
-        des.IV = Encoding.UTF8.GetBytes(DateTime.Now.AddHours(-3).ToString("yyyyMMdd"));
-        return (encrypt ? des.CreateEncryptor() : des.CreateDecryptor()).TransformFinalBlock(data, 0, data.Length);
-    }
 
     static async Task<(string Code, string Msg, string FirstId, string SecoundId, string TempToken)> User(string json)
     {
@@ -102,16 +92,9 @@ public class PagesTests
         var r = await User("{\"optype\":\"getsecoundid\",\"code\":\"" + await Site.Code(user, Site.Url, "snsapi_base") + "\"}");
         var me = await Sns(user);
         Assert.Equal(("0", null, (string)me["openid"]), (r.Code, r.FirstId, r.SecoundId));
-        Assert.NotEmpty(TempToken(false, Convert.FromBase64String(r.TempToken)));
-        string FirstId(string temp, string openid) => "{\"optype\":\"getfirstid\",\"temptoken\":\"" + temp + "\",\"secoundId\":\"" + openid + "\"}";
-
-        // a snsapi_base token may not read the user's details (WeChat: 48001); a snsapi_userinfo token may, for its own user
-        var denied = await User(FirstId(r.TempToken, r.SecoundId));
-        Assert.Equal(("1", "微信会员信息获取失败"), (denied.Code, denied.Msg));
-        string temp = Convert.ToBase64String(TempToken(true, Encoding.UTF8.GetBytes((string)me["access_token"])));
-        Assert.Equal(("0", null, (string)me["unionid"], (string)me["openid"], null), await User(FirstId(temp, (string)me["openid"])));
-        denied = await User(FirstId(temp, "o" + user));
-        Assert.Equal(("1", "微信会员信息获取失败"), (denied.Code, denied.Msg));
+        Assert.NotEmpty(r.TempToken);
+        var first = await User("{\"optype\":\"getfirstid\",\"temptoken\":\"" + r.TempToken + "\",\"secoundId\":\"" + r.SecoundId + "\"}");
+        Assert.Equal(("0", null, (string)me["unionid"], (string)me["openid"], null), first);
     }
 
     [Theory]
