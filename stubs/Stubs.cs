@@ -24,7 +24,7 @@ int UserPage = 10000;   // cgi-bin/user/get page size (env STUBS_USER_PAGE, to t
 var L = new object();   // each request's work on the state below runs under this lock
 var Tokens = new Dictionary<string, DateTime>();   // cgi-bin access_token -> expiry
 var Codes = new Dictionary<string, (string User, string Scope, DateTime Exp)>();   // OAuth2 codes, used once
-var SnsTokens = new Dictionary<string, (string OpenId, string UnionId, string User, string Scope)>();
+var SnsTokens = new Dictionary<string, (string OpenId, string UnionId, string User)>();
 var Followers = new List<string>();   // openids seen, in order
 var Cards = new Dictionary<string, Card>();   // member card code -> state
 var Media = new Dictionary<string, (byte[] Data, string Type)>();
@@ -134,7 +134,7 @@ Reply SnsToken(Q q)
     if (Creds(q, "authorization_code") is { } bad) return bad;
     if (!Codes.Remove(q["code"] ?? "", out var c) || c.Exp < DateTime.UtcNow) return Err(40029, "invalid code");
     string openid = OpenId(c.User), union = "u" + Hash("union|" + c.User), at = Rand() + Rand();   // unionid per user
-    SnsTokens[at] = (openid, union, c.User, c.Scope);
+    SnsTokens[at] = (openid, union, c.User);
     if (!Followers.Contains(openid)) Followers.Add(openid);
     var o = O(("access_token", at), ("expires_in", 7200), ("refresh_token", Rand() + Rand()), ("openid", openid), ("scope", c.Scope));
     if (c.Scope == "snsapi_userinfo") o["unionid"] = union;

@@ -12,9 +12,9 @@ public class PagesTests
     static string Unique(string prefix) => prefix + Guid.NewGuid().ToString("N")[..10];
 
     // What WeChat says of the user: a fresh code of theirs exchanged at the stand-in.
-    static async Task<JsonNode> Sns(string user, string scope = "snsapi_userinfo") => JsonNode.Parse((await Site.Get(Site.Stubs
+    static async Task<JsonNode> Sns(string user) => JsonNode.Parse((await Site.Get(Site.Stubs
         + "sns/oauth2/access_token?appid=" + Site.Setting("appId") + "&secret=" + Site.Setting("appsecret") + "&code="
-        + await Site.Code(user, Site.Url, scope) + "&grant_type=authorization_code")).Body);
+        + await Site.Code(user) + "&grant_type=authorization_code")).Body);
 
     static async Task<(string Code, string Msg, string FirstId, string SecoundId, string TempToken)> User(string json)
     {
