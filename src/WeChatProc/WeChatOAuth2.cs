@@ -3,6 +3,7 @@ using System.Configuration;
 using System.Web;
 using System.Web.UI;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 
 namespace WeChatProc
 {
@@ -35,18 +36,18 @@ namespace WeChatProc
                 return false;
             }
             string msg = string.Empty;
-            string reply = string.Empty;
-            if (!CommonFunction.SendHttpGetRequest(ref msg, ConfigurationManager.AppSettings["wxApiUrl"] + "sns/oauth2/access_token?appid=" + appId
-                + "&secret=" + ConfigurationManager.AppSettings["appsecret"] + "&code=" + HttpUtility.UrlEncode(code) + "&grant_type=authorization_code", ref reply))
+            JObject reply = null;
+            if (!CommonFunction.CallWeChatApi(ref msg, "sns/oauth2/access_token?appid=" + appId + "&secret=" + ConfigurationManager.AppSettings["appsecret"]
+                + "&code=" + HttpUtility.UrlEncode(code) + "&grant_type=authorization_code", null, ref reply))
             {
                 erro = msg;
                 return false;
             }
-            openId = JsonConvert.DeserializeObject<ZReturnOpenId>(reply);
-            if (openId == null || string.IsNullOrEmpty(openId.openid))
+            openId = reply.ToObject<ZReturnOpenId>();
+            if (string.IsNullOrEmpty(openId.openid))
             {
                 openId = new ZReturnOpenId();
-                erro = reply;
+                erro = reply.ToString(Formatting.None);
                 return false;
             }
             return true;
