@@ -95,11 +95,12 @@ namespace WeChatWeb
             string respXml = string.Empty;
             string errMsg = string.Empty;
 
-            // All three checks must pass for the notice to be forwarded. Otherwise respXml stays
-            // empty and the sender gets an empty body.
+            // All four checks must pass for the notice to be forwarded. Otherwise respXml stays
+            // empty and the sender gets an empty body. The sign covers every field of the notice.
             if (payDate.return_code == "SUCCESS"
+                && payDate.result_code == "SUCCESS"
                 && payDate.appid == ConfigurationManager.AppSettings["appId"]
-                && payDate.sign == GetSignature(payDate))
+                && payDate.sign == DateConvert.MakeSign())
             {
 
                 SendWXPayMassage(payDate, out respXml);
@@ -113,8 +114,7 @@ namespace WeChatWeb
 
             StringBuilder sb = new StringBuilder();
             sb.Append(respXml);
-            // Encoding.Default is the server's ANSI code page, not UTF-8.
-            byte[] bs = System.Text.Encoding.Default.GetBytes(sb.ToString());
+            byte[] bs = System.Text.Encoding.UTF8.GetBytes(sb.ToString());
             Stream outStream = context.Response.OutputStream;
             outStream.Write(bs, 0, bs.Length);
             outStream.Flush();
@@ -163,10 +163,19 @@ namespace WeChatWeb
             string strResXML = String.Empty;
             bool success = CommonFunction.SendHttpPostRequest(ref reqMsg, mchPayUrl, PrepayIdXml, ref strResXML);
             CrmAppInterface crmHtml5Inter = new CrmAppInterface();
-            crmHtml5Inter = JsonConvert.DeserializeObject<CrmAppInterface>(strResXML);
+            try
+            {
+                crmHtml5Inter = JsonConvert.DeserializeObject<CrmAppInterface>(strResXML);
+            }
+            catch (JsonException ex)
+            {
+                success = false;
+                reqMsg += ex.Message;
+            }
+            // SUCCESS only when the post went through and the internal reply took the purchase
+            // (apiStatus 0).
+            success = success && crmHtml5Inter != null && crmHtml5Inter.apiStatus == 0;
             respXml = "<xml>";
-            // The reply depends only on the flag from SendHttpPostRequest. The parsed internal
-            // reply is read only on the failure path.
             if (success)
             {
                 respXml += "<return_code><![CDATA[SUCCESS]]></return_code>";

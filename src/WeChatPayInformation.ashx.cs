@@ -92,8 +92,7 @@ namespace WeChatWeb
             }
 
             sb.Append(strResXML);
-            // Encoding.Default is the server's ANSI code page, not UTF-8.
-            byte[] bs = System.Text.Encoding.Default.GetBytes(sb.ToString());
+            byte[] bs = System.Text.Encoding.UTF8.GetBytes(sb.ToString());
             Stream outStream = context.Response.OutputStream;
             outStream.Write(bs, 0, bs.Length);
             outStream.Flush();

@@ -342,6 +342,8 @@ Reply Crm(string rest, string query, string method, string text)
     if (text.Trim() != "")
         try { req = JsonNode.Parse(text); }
         catch { req = text; if (method == "POST") (o["apiStatus"], o["info"]) = (1, "request body is not valid JSON"); }
+    if (rest == "WeChat.submitBuyCodeCouponPay" && (req?["data"]?["code"]?.ToString() ?? "") == "")   // the paid code coupon
+        (o["apiStatus"], o["info"]) = (1, "code missing");
     o["data"] = O(("service", rest + query), ("request", req));
     return Json(o);
 }

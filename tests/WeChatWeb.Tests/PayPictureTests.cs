@@ -9,7 +9,7 @@ public class PayPictureTests
 {
     static string Id(string prefix) => prefix + Guid.NewGuid().ToString("N")[..16];
 
-    /// <summary>A code-coupon notice with all 16 fields the handler signs (it signs empty ones too).</summary>
+    /// <summary>A signed code-coupon notice.</summary>
     static Dictionary<string, string> Notice(string no, string appid = null, string returnCode = "SUCCESS")
     {
         var f = new Dictionary<string, string>
@@ -63,11 +63,19 @@ public class PayPictureTests
         Assert.Contains("out_trade_no missing", fail);
     }
 
-    [Fact]
+    [Fact]   // signed over the fields it has: without attach, with coupon_fee; a purchase the CRM refuses is FAIL
     public async Task CodePayNotice_SignedIsPassedToCrmAndAcknowledged()
     {
-        var (_, body) = await Site.Post("WeChatPayCodeInformation.ashx", Site.PayXml(Notice(Id("C"))), "text/xml");
+        var f = Notice(Id("C"));
+        f.Remove("attach");
+        f["coupon_fee"] = "10";
+        f["sign"] = Site.PaySign(f);
+        var (_, body) = await Site.Post("WeChatPayCodeInformation.ashx", Site.PayXml(f), "text/xml");
         Assert.Equal("<xml><return_code><![CDATA[SUCCESS]]></return_code><return_msg><![CDATA[OK]]></return_msg></xml>", body);
+        f.Remove("out_trade_no");
+        f["sign"] = Site.PaySign(f);
+        (_, body) = await Site.Post("WeChatPayCodeInformation.ashx", Site.PayXml(f), "text/xml");
+        Assert.Equal("<xml><return_code><![CDATA[FAIL]]></return_code><return_msg><![CDATA[code missing]]></return_msg></xml>", body);
     }
 
     // A notice failing a check is not passed on: the reply is empty (an error page on Mono), never SUCCESS.
@@ -75,10 +83,16 @@ public class PayPictureTests
     [InlineData("sign")]
     [InlineData("appid")]
     [InlineData("return_code")]
+    [InlineData("result_code")]
     public async Task CodePayNotice_FailingCheckGetsNoSuccess(string bad)
     {
         var f = bad switch { "appid" => Notice(Id("C"), appid: "wx0000000000000000"), "return_code" => Notice(Id("C"), returnCode: "FAIL"), _ => Notice(Id("C")) };
         if (bad == "sign") f["total_fee"] = "1";   // changed after signing
+        if (bad == "result_code")   // a failed payment, signed
+        {
+            f["result_code"] = "FAIL";
+            f["sign"] = Site.PaySign(f);
+        }
         var (_, body) = await Site.Post("WeChatPayCodeInformation.ashx", Site.PayXml(f), "text/xml");
         Assert.DoesNotContain("SUCCESS", body);
     }
