@@ -63,6 +63,10 @@ namespace WeChatWeb
             while (intOffset < intHeadLen)
             {
                 int readLen = httpBody.Read(bufHead, intOffset, intHeadLen - intOffset);
+                if (readLen == 0)
+                {
+                    return;
+                }
                 intOffset += readLen;
             }
             if (!Encoding.Default.GetString(bufHead, 0, 8).Equals("BFCRMXML"))
@@ -80,6 +84,10 @@ namespace WeChatWeb
             while (totalTemp < intXmlLength)
             {
                 int readLen = httpBody.Read(bufHead, intOffset + totalTemp, intXmlLength - totalTemp);
+                if (readLen == 0)
+                {
+                    return;
+                }
                 totalTemp += readLen;
             }
             string strXmlReq = Encoding.Default.GetString(bufHead, intOffset, intXmlLength);
@@ -115,7 +123,7 @@ namespace WeChatWeb
                 strXmlResp = SpellFailXml("serverproc", strProcErr);
             }
             StringBuilder respBuf = new StringBuilder();
-            respBuf.Append("BFCRMXML").Append(strXmlResp.Length.ToString("d8")).Append(strXmlResp);
+            respBuf.Append("BFCRMXML").Append(Encoding.Default.GetByteCount(strXmlResp).ToString("d8")).Append(strXmlResp);
             byte[] dataResp = Encoding.Default.GetBytes(respBuf.ToString());
             Stream httpResp = context.Response.OutputStream;
             httpResp.Write(dataResp, 0, dataResp.Length);

@@ -20,13 +20,13 @@ public class CrmParkTests
         return (await Site.Send(HttpMethod.Post, "SendMessage.ashx", new ByteArrayContent(body))).Body;
     }
 
-    /// <summary>The XML of an answer frame, after checking its magic and length.</summary>
+    /// <summary>The XML of an answer frame, after checking its magic and byte length.</summary>
     static async Task<XElement> Answer(string code, string xml)
     {
         var frame = await Frame(code, xml);
         Assert.StartsWith("BFCRMXML", frame);
         var rest = frame[16..];
-        Assert.Equal(int.Parse(frame[8..16]), rest.Length);
+        Assert.Equal(int.Parse(frame[8..16]), Encoding.UTF8.GetByteCount(rest));
         return XElement.Parse(rest);
     }
 
