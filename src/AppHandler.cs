@@ -56,9 +56,9 @@ namespace WeChatWeb
                     }
                    
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
-                    context.Response.Status = "500 INTERNAL SERVER ERROR" + ex.Message;
+                    context.Response.Status = "500 INTERNAL SERVER ERROR";
                 }
             
         }

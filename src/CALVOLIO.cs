@@ -156,8 +156,9 @@ namespace WeChatWeb
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                writeerrorlog(ex.ToString());
                 context.Response.Status = "500 INTERNAL SERVER ERROR";
             }
         }

@@ -67,9 +67,9 @@ namespace WeChatWeb
                     context.Response.Write(sResJson);
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                context.Response.Status = "500 INTERNAL SERVER ERROR" + ex.Message;
+                context.Response.Status = "500 INTERNAL SERVER ERROR";
             }
         }
 
