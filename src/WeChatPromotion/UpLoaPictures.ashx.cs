@@ -71,6 +71,11 @@ namespace WeChatWeb.WeChatPromotion
                 catch (Exception)
                 {
                     context.Response.Write("本地文件上传报错！");
+                    return;
+                }
+                if (!Directory.Exists(savepath2))
+                {
+                    Directory.CreateDirectory(savepath2);
                 }
                 if (!File.Exists(savepathString2))
                 {
@@ -83,7 +88,12 @@ namespace WeChatWeb.WeChatPromotion
                 }
 
                 // For example, a 1200×900 photo becomes a 400×300 JPEG.
-                getThumImage(savepathString, 18, 3, savepathString2);//图片压缩，压缩质量18，缩小倍数3
+                if (!getThumImage(savepathString, 18, 3, savepathString2))//图片压缩，压缩质量18，缩小倍数3
+                {
+                    File.Delete(savepathString2);
+                    context.Response.Write("本地文件上传报错！");
+                    return;
+                }
 
                 string savpath2 = ConfigurationManager.AppSettings["PicturePointIP"];
                 {
@@ -103,11 +113,13 @@ namespace WeChatWeb.WeChatPromotion
         /// </summary>
         public static bool getThumImage(string sourceFile, long quality, int multiple, string outputFile)
         {
+            Bitmap yuantu = null;
+            Bitmap sIcon1 = null;
             try
             {
                 long quality_ = quality;//压缩质量(0~100)越大越好
 
-                Bitmap yuantu = new Bitmap(sourceFile);
+                yuantu = new Bitmap(sourceFile);
                 ImageCodecInfo CodecInfo = GetEncoderInfo("image/jpeg");
                 Encoder myEncoder = Encoder.Quality;
                 EncoderParameters myEncoderParameters = new EncoderParameters(1);
@@ -119,7 +131,7 @@ namespace WeChatWeb.WeChatPromotion
                 float width = yuantu.Width;
                 float height = yuantu.Height;
 
-                Bitmap sIcon1 = new Bitmap((int)(width / multiple), (int)(height / multiple));
+                sIcon1 = new Bitmap((int)(width / multiple), (int)(height / multiple));
                 Graphics sg = Graphics.FromImage(sIcon1);
                 sg.DrawImage(yuantu, 0, 0, width / multiple, height / multiple);
                 sg.Dispose();
@@ -129,6 +141,17 @@ namespace WeChatWeb.WeChatPromotion
             catch
             {
                 return false;
+            }
+            finally
+            {
+                if (yuantu != null)
+                {
+                    yuantu.Dispose();
+                }
+                if (sIcon1 != null)
+                {
+                    sIcon1.Dispose();
+                }
             }
         }
         /// <summary>

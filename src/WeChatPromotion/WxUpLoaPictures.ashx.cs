@@ -171,6 +171,10 @@ namespace WeChatWeb.WeChatPromotion
                 {
                     return bret;
                 }
+                if (!Directory.Exists(zipfilePath))
+                {
+                    Directory.CreateDirectory(zipfilePath);
+                }
                 if (!File.Exists(zipsavePath))
                 {
                     File.Create(zipsavePath).Close();
@@ -182,7 +186,12 @@ namespace WeChatWeb.WeChatPromotion
                 }
                 long quality = 100;//质量
                 float multiple = 1;// 值范围0-1，倍数小于1就是缩小（生成小图片），大于1就是放大（生成大图片）
-                getThumImage(savePath, quality, multiple, zipsavePath);
+                if (!getThumImage(savePath, quality, multiple, zipsavePath))
+                {
+                    File.Delete(zipsavePath);
+                    msg = "服务器处理上传图片失败";
+                    return false;
+                }
 
                 string picTrunkUrl = ConfigurationManager.AppSettings["PicturePointIP"];
                 httpImgUrl = picTrunkUrl + @"/point2/" + fileName + "";
@@ -207,10 +216,12 @@ namespace WeChatWeb.WeChatPromotion
         /// <returns></returns>
         public static bool getThumImage(String sourceFile, long quality, float multiple, String outputFile)
         {
+            Bitmap image = null;
+            Bitmap bitmap = null;
             try
             {
                 long imageQuality = quality;
-                Bitmap image = new Bitmap(sourceFile);
+                image = new Bitmap(sourceFile);
                 ImageCodecInfo myImageCodecInfo;
                 Encoder myEncoder;
                 EncoderParameter myEncoderParameter;
@@ -223,7 +234,7 @@ namespace WeChatWeb.WeChatPromotion
                 myEncoderParameters.Param[0] = myEncoderParameter;
                 float width = image.Width;
                 float height = image.Height;
-                Bitmap bitmap = new Bitmap((int)(width * multiple), (int)(height * multiple));
+                bitmap = new Bitmap((int)(width * multiple), (int)(height * multiple));
                 Graphics g = Graphics.FromImage(bitmap);
                 g.DrawImage(image, 0, 0, (width * multiple), (height * multiple));
                 g.Dispose();
@@ -233,6 +244,17 @@ namespace WeChatWeb.WeChatPromotion
             catch
             {
                 return false;
+            }
+            finally
+            {
+                if (image != null)
+                {
+                    image.Dispose();
+                }
+                if (bitmap != null)
+                {
+                    bitmap.Dispose();
+                }
             }
         }
 
@@ -278,7 +300,7 @@ namespace WeChatWeb.WeChatPromotion
         /// <param name="sb"></param>
         public static void writeerrorlog(string sb)
         {
-            sb = sb + "\r\n: log.imagePath-time:" + DateTime.Now + "\r\n:" + sb + "\r\n:";
+            sb = "\r\n: log.imagePath-time:" + DateTime.Now + "\r\n:" + sb + "\r\n:";
             DateTime dtNow = DateTime.Now;
             BravaLia.Pub.DailyLogFileWriter _LogWriter = new BravaLia.Pub.DailyLogFileWriter(ConfigurationManager.AppSettings["log.imagePath"], "errorlog");
             _LogWriter.Write(dtNow.ToString("yyyy-MM-dd"), sb == null ? "" : sb);

@@ -45,9 +45,9 @@ public class PayPictureTests
     // 64×47 JPEG
     static readonly byte[] Photo = Convert.FromBase64String("/9j/4AAQSkZJRgABAQAAAQABAAD/2wCDEAAoABwAHgAjAB4AGQAoACMAIQAjAC0AKwAoADAAPABkAEEAPAA3ADcAPAB7AFgAXQBJAGQAkQCAAJkAlgCPAIAAjACKAKAAtADmAMMAoACqANoArQCKAIwAyAERAMsA2gDuAPUBAgEEAQIAmwDBARsBLwEYAPoBLADmAP0BAgD4/9sAQwErLS08NTx2QUF2+KWMpfj4+Pj4+Pj4+Pj4+Pj4+Pj4+Pj4+Pj4+Pj4+Pj4+Pj4+Pj4+Pj4+Pj4+Pj4+Pj4+Pj4/8EAEQgALwBAAwEiAAIRAQMRAf/EAB8AAAEFAQEBAQEBAAAAAAAAAAABAgMEBQYHCAkKC//EALUQAAIBAwMCBAMFBQQEAAABfQECAwAEEQUSITFBBhNRYQcicRQygZGhCCNCscEVUtHwJDNicoIJChYXGBkaJSYnKCkqNDU2Nzg5OkNERUZHSElKU1RVVldYWVpjZGVmZ2hpanN0dXZ3eHl6g4SFhoeIiYqSk5SVlpeYmZqio6Slpqeoqaqys7S1tre4ubrCw8TFxsfIycrS09TV1tfY2drh4uPk5ebn6Onq8fLz9PX29/j5+v/EAB8BAAMBAQEBAQEBAQEAAAAAAAABAgMEBQYHCAkKC//EALURAAIBAgQEAwQHBQQEAAECdwABAgMRBAUhMQYSQVEHYXETIjKBCBRCkaGxwQkjM1LwFWJy0QoWJDThJfEXGBkaJicoKSo1Njc4OTpDREVGR0hJSlNUVVZXWFlaY2RlZmdoaWpzdHV2d3h5eoKDhIWGh4iJipKTlJWWl5iZmqKjpKWmp6ipqrKztLW2t7i5usLDxMXGx8jJytLT1NXW19jZ2uLj5OXm5+jp6vLz9PX29/j5+v/aAAwDAQACEQMRAD8AbRRSqpY4FbN21ZilcSirCxqvbJ96fXLLFJbI3VB9WVKKtFQeoBqGSLaMr0qoYiMnZ6EyouKuR0UUV0mQVPCMJn1qCpoWGNp69q58Sm4aGtFrm1JaKKK847AoopCQBk9KAK8gw5FNpWO5iaSvXjflVzz5Wu7BRRRTESrN/eH5U/zU9f0qvRWEsPBmqrSROZlHTJqJ3L9enpTaKqFGENUTKpKW4UUUVsQf/9k=");
 
-    static MultipartFormDataContent Form(string field, string fileName)
+    static MultipartFormDataContent Form(string field, string fileName, byte[] content = null)
     {
-        var file = new ByteArrayContent(Photo);
+        var file = new ByteArrayContent(content ?? Photo);
         file.Headers.ContentType = new MediaTypeHeaderValue("image/jpeg");
         return new MultipartFormDataContent { { file, field, fileName } };
     }
@@ -161,6 +161,8 @@ public class PayPictureTests
         Assert.Matches("^" + Site.Setting("PicturePointIP") + "/point2/" + hyid + @"\d+Jifen\.jpg$", url);
         Assert.Equal((21, 15), JpegSize(await Site.Http.GetByteArrayAsync(url)));   // 64×47 / 3, truncated
         Assert.Equal(Photo, await Site.Http.GetByteArrayAsync(url.Replace("/point2/", "/point/")));
+        var (_, notPhoto) = await Site.Send(HttpMethod.Post, "WeChatPromotion/UpLoaPictures.ashx?HYID=" + hyid, Form("file", "receipt.jpg", "not a photo"u8.ToArray()));
+        Assert.Equal("本地文件上传报错！", notPhoto);
     }
 
     [Theory]
@@ -179,6 +181,8 @@ public class PayPictureTests
             + Site.Setting("appId") + "&secret=" + Site.Setting("appsecret"))).RootElement.GetProperty("access_token").GetString();
         var (_, up) = await Site.Send(HttpMethod.Post, Site.Stubs + "cgi-bin/media/upload?type=image&access_token=" + token, Form("media", "a.jpg"));
         var media = JsonDocument.Parse(up).RootElement.GetProperty("media_id").GetString();
+        var (_, brokenUp) = await Site.Send(HttpMethod.Post, Site.Stubs + "cgi-bin/media/upload?type=image&access_token=" + token, Form("media", "b.jpg", Photo[..3].Concat("broken"u8.ToArray()).ToArray()));
+        var broken = JsonDocument.Parse(brokenUp).RootElement.GetProperty("media_id").GetString();
 
         string hyid = Id("w"), url = "WeChatPromotion/WxUpLoaPictures.ashx?optype=wechatimg&hyid=" + hyid;
         var r = await Call(url + "&mediaid=" + media);
@@ -188,6 +192,8 @@ public class PayPictureTests
         Assert.Equal((64, 47), JpegSize(await Site.Http.GetByteArrayAsync(thumb)));   // scale 1: same size, re-encoded
         Assert.Equal(Photo, await Site.Http.GetByteArrayAsync(thumb.Replace("/point2/", "/point/")));
 
+        var bad = await Call(url + "&mediaid=" + broken);
+        Assert.Equal(("1", "服务器处理上传图片失败"), (bad.GetProperty("code").GetString(), bad.GetProperty("msg").GetString()));
         var missing = await Call(url);
         Assert.Equal(("1", "图片处理失败，信息缺失。"), (missing.GetProperty("code").GetString(), missing.GetProperty("msg").GetString()));
     }
