@@ -131,6 +131,7 @@ namespace WeChatWeb.WeChatMallIntroduction
                     {
                         result.errCode = 1000;
                         string error = e.Message;
+                        writeerrorlog("\r\n:errer：" + error);
                         msg = "微信处理错误！";
                         result.errMessage = msg;
                     }
@@ -183,6 +184,7 @@ namespace WeChatWeb.WeChatMallIntroduction
                                 }
                                 break;
                             default:
+                                context.Response.Status = "500 INTERNAL SERVER ERROR";
                                 break;
                         }
                     }
@@ -190,6 +192,7 @@ namespace WeChatWeb.WeChatMallIntroduction
                     {
                         result.errCode = 1000;
                         error = e.Message;
+                        writeerrorlog("\r\n:errer：" + error);
                         msg = "微信处理错误！";
                         result.errMessage = msg;
                     }

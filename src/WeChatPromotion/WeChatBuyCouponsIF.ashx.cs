@@ -142,6 +142,7 @@ namespace WeChatWeb.WeChatPromotion
                     {
                         ret.errCode = 1000;
                         string msg = ex.Message;
+                        writeerrorlog("\r\n:errer：" + msg);
                         errMsg = "微信处理错误！";
                         ret.errMessage = errMsg;
                     }
@@ -191,12 +192,16 @@ namespace WeChatWeb.WeChatPromotion
                                     ret.result = order1;
                                 }
                                 break;
+                            default:
+                                context.Response.Status = "500 INTERNAL SERVER ERROR";
+                                break;
                         }
                     }
                     catch (Exception ex)
                     {
                         ret.errCode = 1000;
                         string msg = ex.Message;
+                        writeerrorlog("\r\n:errer：" + msg);
                         errMsg = "微信处理错误！";
                         ret.errMessage = errMsg;
                     }

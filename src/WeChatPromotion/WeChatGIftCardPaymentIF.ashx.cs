@@ -118,9 +118,10 @@ namespace WeChatWeb.WeChatPromotion
                                 break;
                         }
                     }
-                    catch (Exception)
+                    catch (Exception ex)
                     {
                         ev.errCode = 1000;
+                        this.writeerrorlog("\r\n:errer：" + ex.Message);
                         errMsg = "微信处理错误！";
                         ev.errMessage = errMsg;
                     }
@@ -174,12 +175,16 @@ namespace WeChatWeb.WeChatPromotion
                                     }
                                     break;
                                 }
+                            default:
+                                context.Response.Status = "500 INTERNAL SERVER ERROR";
+                                break;
                         }
                     }
                     catch (Exception ex)
                     {
                         ev.errCode = 1000;
                         text = ex.Message;
+                        this.writeerrorlog("\r\n:errer：" + text);
                         errMsg = "微信处理错误！";
                         ev.errMessage = errMsg;
                     }

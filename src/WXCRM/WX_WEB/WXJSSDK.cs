@@ -166,13 +166,14 @@ namespace WXCRM.WX_WEB
                     context.Response.Write(str_d);
                     return;
                 }
-                context.Response.Status = "响应成功";
+                context.Response.Status = "200 OK";
             }
             catch (Exception ex)
             {
                 context.Response.Status = "500 INTERNAL SERVER ERROR";
                 StringBuilder ret_log = new StringBuilder();
                 ret_log.Append("ljbb_web");
+                ProcException_Error(ret_log, ex.Message);
             }
         }
         public string Json_ToShortDateString(Object json)
@@ -191,6 +192,10 @@ namespace WXCRM.WX_WEB
             while (count1 < count)
             {
                 int count2 = s.Read(buffer, count1, count - count1);
+                if (count2 == 0)
+                {
+                    break;
+                }
                 count1 += count2;
             }
             return System.Text.Encoding.UTF8.GetString(buffer);
