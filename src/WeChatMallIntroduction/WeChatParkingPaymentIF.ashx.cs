@@ -217,6 +217,10 @@ namespace WeChatWeb.WeChatMallIntroduction
             while (index < count)
             {
                 int read = s.Read(buffer, index, count - index);
+                if (read == 0)
+                {
+                    break;
+                }
                 index += read;
             }
             return System.Text.UTF8Encoding.UTF8.GetString(buffer);

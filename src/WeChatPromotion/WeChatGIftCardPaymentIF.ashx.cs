@@ -209,6 +209,10 @@ namespace WeChatWeb.WeChatPromotion
             for (int offset = 0; offset < contentLength; offset += szbyte)
             {
                 szbyte = inputStream.Read(buffer, offset, contentLength - offset);
+                if (szbyte == 0)
+                {
+                    break;
+                }
             }
             return System.Text.Encoding.UTF8.GetString(buffer);
         }
