@@ -3,7 +3,6 @@ namespace WeChatWeb
     using BravaLia.Pub;
     using Newtonsoft.Json;
     using System;
-    using System.Collections;
     using System.Configuration;
     using System.IO;
     using System.Text;
@@ -212,75 +211,6 @@ namespace WeChatWeb
             XmlUtils.AppendChildTextNode(xd, dataf, "message", msg);
 
             return xd.OuterXml;
-        }
-        #endregion
-
-
-
-        #region 验签
-        /// <summary>
-        /// Signs the sixteen listed fields with the merchant KEY. The sorted "name=value" pairs are
-        /// joined by "&amp;", then "&amp;key=" and the key are appended, and the whole is hashed
-        /// with MD5. Unlisted fields, and sign itself, stay out.
-        /// </summary>
-        private static string GetSignature(SendWeChatPayMassageData payDate)
-        {
-            try
-            {
-                return GetMD5String(formatParameters(new Hashtable{
-                        {"appid",payDate.appid},
-                        {"attach",payDate.attach},
-                        {"bank_type",payDate.bank_type},
-                        {"cash_fee",payDate.cash_fee},
-                        {"fee_type",payDate.fee_type},
-                        {"is_subscribe",payDate.is_subscribe},
-                        {"mch_id",payDate.mch_id},
-                        {"nonce_str",payDate.nonce_str},
-                        {"openid",payDate.openid},
-                        {"out_trade_no",payDate.out_trade_no},
-                        {"result_code",payDate.result_code},
-                        {"return_code",payDate.return_code},
-                        {"time_end",payDate.time_end},
-                        {"total_fee",payDate.total_fee},
-                        {"trade_type",payDate.trade_type},
-                        {"transaction_id",payDate.transaction_id},
-                        
-                    },true) + "&key=" + ConfigurationManager.AppSettings["KEY"]);
-            }
-            catch (System.Exception ex)
-            {
-                return string.Empty;
-
-            }
-        }
-
-
-        private static string GetMD5String(string source)
-        {
-            // Yields uppercase hex, so a notice's sign must be uppercase to compare equal.
-            return System.Web.Security.FormsAuthentication.HashPasswordForStoringInConfigFile(source, "MD5");
-        }
-
-        /// <summary>
-        /// Joins lower-cased names with their values in key order. For example, {b:"2", a:"1"}
-        /// gives "a=1&amp;b=2", and an empty table gives "". A null value adds "name=".
-        /// </summary>
-        public static string formatParameters(Hashtable parameters, bool encode)
-        {
-            StringBuilder builder = new StringBuilder();
-            // Hashtable order is not defined, so the keys are sorted to give a stable string.
-            ArrayList akeys = new ArrayList(parameters.Keys);
-            akeys.Sort();
-            foreach (string k in akeys)
-            {
-                string v = (string)parameters[k];
-                builder.Append(k.ToLower() + "=" + v + "&");
-            }
-            if (builder.Length > 0)
-            {
-                builder.Remove(builder.Length - 1, 1);
-            }
-            return builder.ToString();
         }
         #endregion
 

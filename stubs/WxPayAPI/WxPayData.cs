@@ -1,6 +1,6 @@
 // Stands in for the WxPayData class of WeChat Pay's SDK: only what this site calls of it, written
-// from its callers (WeChatPayCodeInformation reads a pay notice with it; WeChatPayProc builds and
-// signs its requests with it).
+// from its callers (WeChatPayCodeInformation reads a pay notice and checks its sign with it;
+// WeChatPayProc builds and signs its requests with it).
 using System;
 using System.Collections.Generic;
 using System.Configuration;
