@@ -179,10 +179,10 @@ public class PayPictureTests
     {
         var token = JsonDocument.Parse(await Site.Http.GetStringAsync(Site.Stubs + "cgi-bin/token?grant_type=client_credential&appid="
             + Site.Setting("appId") + "&secret=" + Site.Setting("appsecret"))).RootElement.GetProperty("access_token").GetString();
-        var (_, up) = await Site.Send(HttpMethod.Post, Site.Stubs + "cgi-bin/media/upload?type=image&access_token=" + token, Form("media", "a.jpg"));
-        var media = JsonDocument.Parse(up).RootElement.GetProperty("media_id").GetString();
-        var (_, brokenUp) = await Site.Send(HttpMethod.Post, Site.Stubs + "cgi-bin/media/upload?type=image&access_token=" + token, Form("media", "b.jpg", Photo[..3].Concat("broken"u8.ToArray()).ToArray()));
-        var broken = JsonDocument.Parse(brokenUp).RootElement.GetProperty("media_id").GetString();
+        async Task<string> Upload(string fileName, byte[] content = null) => JsonDocument.Parse((await Site.Send(HttpMethod.Post,
+            Site.Stubs + "cgi-bin/media/upload?type=image&access_token=" + token, Form("media", fileName, content))).Body).RootElement.GetProperty("media_id").GetString();
+        var media = await Upload("a.jpg");
+        var broken = await Upload("b.jpg", Photo[..3].Concat("broken"u8.ToArray()).ToArray());
 
         string hyid = Id("w"), url = "WeChatPromotion/WxUpLoaPictures.ashx?optype=wechatimg&hyid=" + hyid;
         var r = await Call(url + "&mediaid=" + media);
