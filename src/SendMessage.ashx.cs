@@ -18,25 +18,19 @@ namespace WeChatWeb
         public void WriteDataLog(string sb)
         {
             DateTime now = DateTime.Now;
-            {
-                DateTime now1 = DateTime.Now;
-                DailyLogFileWriter dataWriter = new DailyLogFileWriter(
-                    ConfigurationManager.AppSettings["log.message"], "datalog");
-                dataWriter.Write(now1.ToString("yyyy-MM-dd"), sb == null ? "" : sb);
-                dataWriter.Close();
-            }
+            DailyLogFileWriter dataWriter = new DailyLogFileWriter(
+                ConfigurationManager.AppSettings["log.message"], "datalog");
+            dataWriter.Write(now.ToString("yyyy-MM-dd"), sb == null ? "" : sb);
+            dataWriter.Close();
         }
 
         public void WriteErrorLog(string sb)
         {
             DateTime now = DateTime.Now;
-            {
-                DateTime now1 = DateTime.Now;
-                DailyLogFileWriter errWriter = new DailyLogFileWriter(
-                    ConfigurationManager.AppSettings["log.message"], "errorlog");
-                errWriter.Write(now1.ToString("yyyy-MM-dd"), sb == null ? "" : sb);
-                errWriter.Close();
-            }
+            DailyLogFileWriter errWriter = new DailyLogFileWriter(
+                ConfigurationManager.AppSettings["log.message"], "errorlog");
+            errWriter.Write(now.ToString("yyyy-MM-dd"), sb == null ? "" : sb);
+            errWriter.Close();
         }
 
         public void ProcessRequest(HttpContext context)

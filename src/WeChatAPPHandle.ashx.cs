@@ -19,7 +19,6 @@ namespace WeChatWeb
         //数据日志路径
         public void writedatalog(string sb)
         {
-            DateTime timenow = DateTime.Now;
             DateTime timestart = DateTime.Now;
 
             string _DateDir = System.Configuration.ConfigurationManager.AppSettings["log.release"];
@@ -31,7 +30,6 @@ namespace WeChatWeb
         //错误日志路径
         public void writeerrorlog(string sb)
         {
-            DateTime timenow = DateTime.Now;
             DateTime timestart = DateTime.Now;
 
             string _DateDir = System.Configuration.ConfigurationManager.AppSettings["log.release"];

@@ -38,8 +38,6 @@ namespace WeChatWeb
             try
             {
 
-                string psw = string.Empty;
-
                 String sResJson = string.Empty;
                 string sReqJson = CommonFunction.Get_POST_Str(context);
 
@@ -52,9 +50,8 @@ namespace WeChatWeb
                 }
                 else if (context.Request.HttpMethod == "POST")
                 {
-                    psw = strurl;
-                    if(!(psw == null))
-                        bLog = WeChatProc.CommonFunction.SendHttpPostRequestCRM( ref strInfo,psw, sReqJson,ref sResJson );
+                    if (strurl != null)
+                        bLog = WeChatProc.CommonFunction.SendHttpPostRequestCRM( ref strInfo,strurl, sReqJson,ref sResJson );
                 }
 
                 if (!bLog)

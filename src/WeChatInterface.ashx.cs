@@ -161,15 +161,11 @@ namespace WeChatWeb
         }
         public int GetPageCounterInc(string counterType,int step=1)
         {
-            int nValue = 0;
-            nValue =  CommonFunction.clientCouponCounter.Inc(step); 
-            return nValue;
+            return CommonFunction.clientCouponCounter.Inc(step);
         }
         public int GetPageCounterDec(string counterType,int step=1)
         {
-            int nValue = 0;
-            nValue =  CommonFunction.clientCouponCounter.Dec(step); 
-            return nValue;
+            return CommonFunction.clientCouponCounter.Dec(step);
         }
         public bool GetPageStatus(String counterType)
         {

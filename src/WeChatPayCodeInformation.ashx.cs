@@ -26,8 +26,6 @@ namespace WeChatWeb
         {
             // Appends to the daily "Paylog" file in the folder set by log.message; a null message
             // is written as empty text.
-            DateTime dtMsg = DateTime.Now;
-
             DateTime dtnow = DateTime.Now;
             DailyLogFileWriter mWriter = new DailyLogFileWriter(ConfigurationManager.AppSettings["log.message"], "Paylog");
             mWriter.Write(dtnow.ToString("yyyy-MM-dd"), sb == null ? "" : sb);
@@ -38,8 +36,6 @@ namespace WeChatWeb
         public void WriteErrorLog(string sb)
         {
             // Works like WriteDataLog, but writes to the daily "Payerrorlog" file.
-            DateTime dtMsg = DateTime.Now;
-
             DateTime dtnow = DateTime.Now;
 
             DailyLogFileWriter mWriter = new DailyLogFileWriter(ConfigurationManager.AppSettings["log.message"], "Payerrorlog");

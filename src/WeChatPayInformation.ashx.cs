@@ -24,8 +24,6 @@ namespace WeChatWeb
         /// </summary>
         public void WriteDataLog(string sb)
         {
-            DateTime dtMsg = DateTime.Now;
-
             DateTime dtnow = DateTime.Now;
             DailyLogFileWriter mWriter = new DailyLogFileWriter(ConfigurationManager.AppSettings["log.message"], "Paylog");
             mWriter.Write(dtnow.ToString("yyyy-MM-dd"), sb == null ? "" : sb);
@@ -34,8 +32,6 @@ namespace WeChatWeb
 
         public void WriteErrorLog(string sb)
         {
-            DateTime dtMsg = DateTime.Now;
-
             DateTime dtnow = DateTime.Now;
 
             DailyLogFileWriter mWriter = new DailyLogFileWriter(ConfigurationManager.AppSettings["log.message"], "Payerrorlog");

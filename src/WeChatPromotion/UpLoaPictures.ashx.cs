@@ -117,15 +117,13 @@ namespace WeChatWeb.WeChatPromotion
             Bitmap sIcon1 = null;
             try
             {
-                long quality_ = quality;//压缩质量(0~100)越大越好
-
                 yuantu = new Bitmap(sourceFile);
                 ImageCodecInfo CodecInfo = GetEncoderInfo("image/jpeg");
                 Encoder myEncoder = Encoder.Quality;
                 EncoderParameters myEncoderParameters = new EncoderParameters(1);
-                // quality_ is a long, so this picks the long constructor, which is the type the
-                // Quality parameter takes.
-                EncoderParameter myEncoderParameter = new EncoderParameter(myEncoder, quality_);
+                // quality (0~100, higher is better) is a long, so this picks the long constructor,
+                // which is the type the Quality parameter takes.
+                EncoderParameter myEncoderParameter = new EncoderParameter(myEncoder, quality);
                 myEncoderParameters.Param[0] = myEncoderParameter;
 
                 float width = yuantu.Width;

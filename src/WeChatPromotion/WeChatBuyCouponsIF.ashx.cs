@@ -20,7 +20,6 @@ namespace WeChatWeb.WeChatPromotion
         /// <param name="sb"></param>
         public void writedatalog(string sb)
         {
-            var dt = DateTime.Now.ToString();
             var time = DateTime.Now;
             DailyLogFileWriter log_datalog = new DailyLogFileWriter(ConfigurationManager.AppSettings["log.release"],
                                                     "datalog");
@@ -36,7 +35,6 @@ namespace WeChatWeb.WeChatPromotion
         /// <param name="sb"></param>
         public void writeerrorlog(string sb)
         {
-            var dt = DateTime.Now.ToString();
             var time = DateTime.Now;
             DailyLogFileWriter log_errorlog = new DailyLogFileWriter(ConfigurationManager.AppSettings["log.release"],
                                                     "errorlog");

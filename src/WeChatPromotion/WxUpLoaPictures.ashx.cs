@@ -220,7 +220,6 @@ namespace WeChatWeb.WeChatPromotion
             Bitmap bitmap = null;
             try
             {
-                long imageQuality = quality;
                 image = new Bitmap(sourceFile);
                 ImageCodecInfo myImageCodecInfo;
                 Encoder myEncoder;
@@ -230,7 +229,7 @@ namespace WeChatWeb.WeChatPromotion
                 myImageCodecInfo = GetEncoderInfo("image/jpeg");
                 myEncoder = Encoder.Quality;
                 myEncoderParameters = new EncoderParameters(1);
-                myEncoderParameter = new EncoderParameter(myEncoder, imageQuality);
+                myEncoderParameter = new EncoderParameter(myEncoder, quality);
                 myEncoderParameters.Param[0] = myEncoderParameter;
                 float width = image.Width;
                 float height = image.Height;
