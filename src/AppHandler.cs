@@ -32,7 +32,7 @@ namespace WeChatWeb
                 context.Response.CacheControl = "no-cache";
                 try
                 {
-                    string responseFromServer=string.Empty;
+                    string erro=string.Empty;
                     string jsonstring = context.Request.Form["json"];
                     string methodstr = context.Request.Url.Query;
                     string apiUrl = ConfigurationManager.AppSettings["appInterfaceUrl"] + "AppHandler.ashx" + methodstr;
@@ -40,19 +40,19 @@ namespace WeChatWeb
                     Post = Post.Replace("\"{","{");
                     Post = Post.Replace("}\"", "}");
 
-                    string erro = string.Empty;
+                    string responseFromServer = string.Empty;
                     bool flag = false;
                     if (context.Request.HttpMethod == "POST")
                     {
-                        flag = WeChatProc.CommonFunction.SendHttpPostRequest(ref responseFromServer, apiUrl, jsonstring, ref erro);
+                        flag = WeChatProc.CommonFunction.SendHttpPostRequest(ref erro, apiUrl, jsonstring, ref responseFromServer);
                     }
                     if (flag == false)
                     {
-                        context.Response.Write(responseFromServer);
+                        context.Response.Write(erro);
                     }
                     else
                     {
-                        context.Response.Write(erro);
+                        context.Response.Write(responseFromServer);
                     }
                    
                 }
