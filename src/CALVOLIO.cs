@@ -77,13 +77,13 @@ namespace WeChatWeb
                     };
                     var dicSortRes = dicSort.OrderBy(o => o.Key); //对参数进行字典排序
                     Dictionary<string, string> dic = dicSortRes.ToDictionary(o => o.Key, p => p.Value);
-                    string a = "";
+                    string signSource = "";
                     Array sortArray = dic.Values.ToArray();
                     for (int i = 0; i < sortArray.Length; i++)
                     {
-                        a = a + sortArray.GetValue(i).ToString().Trim();
+                        signSource = signSource + sortArray.GetValue(i).ToString().Trim();
                     }
-                    if(signature == CommonFunction.Get_SHA_Method1(a))
+                    if(signature == CommonFunction.Get_SHA_Method1(signSource))
                     {
                         context.Response.Write(echostr);
                     }
@@ -124,18 +124,18 @@ namespace WeChatWeb
                         sMsg = postData;
                     }
                     writedatalog("\r\n:--->content<---\r\n" + sMsg);
-                    string zzErr = "";
-                    string Rep_weixinmsg = WeChatProc.WeChatMsg.WeChatInterface.ReplyMsg(ref zzErr, sMsg);
-                    if (zzErr.Length > 0)
+                    string replyErr = "";
+                    string Rep_weixinmsg = WeChatProc.WeChatMsg.WeChatInterface.ReplyMsg(ref replyErr, sMsg);
+                    if (replyErr.Length > 0)
                     {
-                        writeerrorlog("\r\n:errer：" + zzErr);
+                        writeerrorlog("\r\n:errer：" + replyErr);
                         return;
                     }
 
                     string sRespContent = "";
                     if (Rep_weixinmsg.Length <= 0) //发送给微信客户端的消息;
                     {
-                        Rep_weixinmsg = WeChatProc.WeChatMsg.WeChatInterface.ReplyMsgToWeChatCustomer(ref zzErr, sMsg);
+                        Rep_weixinmsg = WeChatProc.WeChatMsg.WeChatInterface.ReplyMsgToWeChatCustomer(ref replyErr, sMsg);
                     }
 
                     if (wx_encrypt_type != null && wx_encrypt_type != "raw")
@@ -171,8 +171,8 @@ namespace WeChatWeb
                 return false;
             }
             string[] parts = new string[] { timestamp.Trim(), nonce.Trim(), token };
-            string a = string.Concat(parts.OrderBy(o => o).Select(o => o.Trim()).ToArray());
-            return signature.Trim() == CommonFunction.Get_SHA_Method1(a);
+            string signSource = string.Concat(parts.OrderBy(o => o).Select(o => o.Trim()).ToArray());
+            return signature.Trim() == CommonFunction.Get_SHA_Method1(signSource);
         }
 
         public bool IsReusable

@@ -154,36 +154,36 @@ namespace WeChatWeb
             XmlElement reqElement = reqDoc.DocumentElement;
 
             string IsSearch = string.Empty;
-            SendWeChatSendMassageData seachReqInfo = new SendWeChatSendMassageData();
-            XmlUtils.GetChildTextNodeValue(reqElement, "openid", ref seachReqInfo.OpenId);
-            XmlUtils.GetChildTextNodeValue(reqElement, "member_id", ref seachReqInfo.MemberId);
-            XmlUtils.GetChildTextNodeValue(reqElement, "member_code", ref seachReqInfo.CardCode);
-            XmlUtils.GetChildTextNodeValue(reqElement, "time_shopping", ref seachReqInfo.TimeShopping);
-            XmlUtils.GetChildTextNodeValue(reqElement, "store_id", ref seachReqInfo.StoreId);
-            XmlUtils.GetChildTextNodeValue(reqElement, "store_name", ref seachReqInfo.StoreName);
-            XmlUtils.GetChildTextNodeValue(reqElement, "server_bill_id", ref seachReqInfo.ServerBillId);
-            XmlUtils.GetChildTextNodeValue(reqElement, "sale", ref seachReqInfo.Sale);
-            XmlUtils.GetChildTextNodeValue(reqElement, "balance", ref seachReqInfo.Balance);
-            XmlUtils.GetChildTextNodeValue(reqElement, "cent", ref seachReqInfo.Cent);
-            XmlUtils.GetChildTextNodeValue(reqElement, "valid_cent", ref seachReqInfo.ValidCent);
+            SendWeChatSendMassageData reqInfo = new SendWeChatSendMassageData();
+            XmlUtils.GetChildTextNodeValue(reqElement, "openid", ref reqInfo.OpenId);
+            XmlUtils.GetChildTextNodeValue(reqElement, "member_id", ref reqInfo.MemberId);
+            XmlUtils.GetChildTextNodeValue(reqElement, "member_code", ref reqInfo.CardCode);
+            XmlUtils.GetChildTextNodeValue(reqElement, "time_shopping", ref reqInfo.TimeShopping);
+            XmlUtils.GetChildTextNodeValue(reqElement, "store_id", ref reqInfo.StoreId);
+            XmlUtils.GetChildTextNodeValue(reqElement, "store_name", ref reqInfo.StoreName);
+            XmlUtils.GetChildTextNodeValue(reqElement, "server_bill_id", ref reqInfo.ServerBillId);
+            XmlUtils.GetChildTextNodeValue(reqElement, "sale", ref reqInfo.Sale);
+            XmlUtils.GetChildTextNodeValue(reqElement, "balance", ref reqInfo.Balance);
+            XmlUtils.GetChildTextNodeValue(reqElement, "cent", ref reqInfo.Cent);
+            XmlUtils.GetChildTextNodeValue(reqElement, "valid_cent", ref reqInfo.ValidCent);
             XmlUtils.GetChildTextNodeValue(reqElement, "is_search", ref IsSearch);
-            seachReqInfo.isSearch = (IsSearch.Equals("Y") || IsSearch.Equals("y")) ? true : false;
+            reqInfo.isSearch = IsSearch.Equals("Y") || IsSearch.Equals("y");
             bool is_save_msg = false;
-            XmlUtils.GetChildTextNodeValue(reqElement, "is_save_msg", ref seachReqInfo.IsSaveMsg);
-            is_save_msg = (seachReqInfo.IsSaveMsg.Equals("Y") || seachReqInfo.IsSaveMsg.Equals("y")) ? true : false;
+            XmlUtils.GetChildTextNodeValue(reqElement, "is_save_msg", ref reqInfo.IsSaveMsg);
+            is_save_msg = reqInfo.IsSaveMsg.Equals("Y") || reqInfo.IsSaveMsg.Equals("y");
 
-            seachReqInfo.publicId = System.Configuration.ConfigurationManager.AppSettings["publicid"].ToString();
+            reqInfo.publicId = System.Configuration.ConfigurationManager.AppSettings["publicid"].ToString();
 
             string errMsg = string.Empty;
-            if (seachReqInfo.OpenId.Length == 0)
+            if (reqInfo.OpenId.Length == 0)
             {
                 errMsg = "元素bfcrm_req必须有子元素openid必须有值";
             }
-            if (seachReqInfo.MemberId.Length == 0)
+            if (reqInfo.MemberId.Length == 0)
             {
                 errMsg = "元素bfcrm_req必须有子元素member_id必须有值";
             }
-            if (seachReqInfo.OpenId.Length == 0)
+            if (reqInfo.OpenId.Length == 0)
             {
                 errMsg = "元素bfcrm_req必须有子元素openid必须有值";
             }
@@ -193,7 +193,7 @@ namespace WeChatWeb
                 return;
             }
             string serverMsgId = string.Empty;
-            if (!WeChatSendMassage.SendMessage_WX(ref errMsg, ref serverMsgId, seachReqInfo,is_save_msg))
+            if (!WeChatSendMassage.SendMessage_WX(ref errMsg, ref serverMsgId, reqInfo,is_save_msg))
             {
                 respXml = SpellFailXml("logic", errMsg);
                 return;
@@ -217,31 +217,31 @@ namespace WeChatWeb
             XmlElement reqElement = reqDoc.DocumentElement;
 
             string IsSearch = string.Empty;
-            SendWeChatSendMassageData_CentUsed seachReqInfo = new SendWeChatSendMassageData_CentUsed();
-            XmlUtils.GetChildTextNodeValue(reqElement, "openid", ref seachReqInfo.OpenId);
-            XmlUtils.GetChildTextNodeValue(reqElement, "member_id", ref seachReqInfo.MemberId);
-            XmlUtils.GetChildTextNodeValue(reqElement, "member_code", ref seachReqInfo.CardCode);
-            XmlUtils.GetChildTextNodeValue(reqElement, "time_shopping", ref seachReqInfo.TimeShopping);
-            XmlUtils.GetChildTextNodeValue(reqElement, "store_id", ref seachReqInfo.StoreId);
-            XmlUtils.GetChildTextNodeValue(reqElement, "store_name", ref seachReqInfo.StoreName);
-            XmlUtils.GetChildTextNodeValue(reqElement, "bill_id", ref seachReqInfo.BillId);
-            XmlUtils.GetChildTextNodeValue(reqElement, "cent", ref seachReqInfo.Cent);
-            XmlUtils.GetChildTextNodeValue(reqElement, "valid_cent", ref seachReqInfo.ValidCent);
-            XmlUtils.GetChildTextNodeValue(reqElement, "vip_name", ref seachReqInfo.vipName);
+            SendWeChatSendMassageData_CentUsed reqInfo = new SendWeChatSendMassageData_CentUsed();
+            XmlUtils.GetChildTextNodeValue(reqElement, "openid", ref reqInfo.OpenId);
+            XmlUtils.GetChildTextNodeValue(reqElement, "member_id", ref reqInfo.MemberId);
+            XmlUtils.GetChildTextNodeValue(reqElement, "member_code", ref reqInfo.CardCode);
+            XmlUtils.GetChildTextNodeValue(reqElement, "time_shopping", ref reqInfo.TimeShopping);
+            XmlUtils.GetChildTextNodeValue(reqElement, "store_id", ref reqInfo.StoreId);
+            XmlUtils.GetChildTextNodeValue(reqElement, "store_name", ref reqInfo.StoreName);
+            XmlUtils.GetChildTextNodeValue(reqElement, "bill_id", ref reqInfo.BillId);
+            XmlUtils.GetChildTextNodeValue(reqElement, "cent", ref reqInfo.Cent);
+            XmlUtils.GetChildTextNodeValue(reqElement, "valid_cent", ref reqInfo.ValidCent);
+            XmlUtils.GetChildTextNodeValue(reqElement, "vip_name", ref reqInfo.vipName);
             XmlUtils.GetChildTextNodeValue(reqElement, "is_search", ref IsSearch);
-            seachReqInfo.isSearch = (IsSearch.Equals("Y") || IsSearch.Equals("y")) ? true : false;
+            reqInfo.isSearch = IsSearch.Equals("Y") || IsSearch.Equals("y");
             bool is_save_msg = false;
-            XmlUtils.GetChildTextNodeValue(reqElement, "is_save_msg", ref seachReqInfo.IsSaveMsg);
-            is_save_msg = (seachReqInfo.IsSaveMsg.Equals("Y") || seachReqInfo.IsSaveMsg.Equals("y")) ? true : false;
+            XmlUtils.GetChildTextNodeValue(reqElement, "is_save_msg", ref reqInfo.IsSaveMsg);
+            is_save_msg = reqInfo.IsSaveMsg.Equals("Y") || reqInfo.IsSaveMsg.Equals("y");
 
-            seachReqInfo.publicId = System.Configuration.ConfigurationManager.AppSettings["publicid"].ToString();
+            reqInfo.publicId = System.Configuration.ConfigurationManager.AppSettings["publicid"].ToString();
 
             string errMsg = string.Empty;
-            if (seachReqInfo.OpenId.Length == 0)
+            if (reqInfo.OpenId.Length == 0)
             {
                 errMsg = "元素bfcrm_req必须有子元素openid必须有值";
             }
-            if (seachReqInfo.MemberId.Length == 0)
+            if (reqInfo.MemberId.Length == 0)
             {
                 errMsg = "元素bfcrm_req必须有子元素member_id必须有值";
             }
@@ -251,7 +251,7 @@ namespace WeChatWeb
                 return;
             }
             string serverMsgId = string.Empty;
-            if (!WeChatSendMassage.SendMessage_CentUsed(ref errMsg, ref serverMsgId, seachReqInfo, is_save_msg))
+            if (!WeChatSendMassage.SendMessage_CentUsed(ref errMsg, ref serverMsgId, reqInfo, is_save_msg))
             {
                 respXml = SpellFailXml("logic", errMsg);
                 return;
@@ -274,15 +274,15 @@ namespace WeChatWeb
             reqDoc.LoadXml(reqXml);
             XmlElement reqElement = reqDoc.DocumentElement;
 
-            GetOpenidData seachReqInfo = new GetOpenidData();
-            XmlUtils.GetChildTextNodeValue(reqElement, "mch_id", ref seachReqInfo.mch_id);
-            XmlUtils.GetChildTextNodeValue(reqElement, "auth_code", ref seachReqInfo.auth_code);
+            GetOpenidData reqInfo = new GetOpenidData();
+            XmlUtils.GetChildTextNodeValue(reqElement, "mch_id", ref reqInfo.mch_id);
+            XmlUtils.GetChildTextNodeValue(reqElement, "auth_code", ref reqInfo.auth_code);
             string errMsg = string.Empty;
-            if (seachReqInfo.mch_id.Length == 0)
+            if (reqInfo.mch_id.Length == 0)
             {
                 errMsg = "元素bfcrm_req必须有子元素mch_id必须有值";
             }
-            if (seachReqInfo.auth_code.Length == 0)
+            if (reqInfo.auth_code.Length == 0)
             {
                 errMsg = "元素bfcrm_req必须有子元素auth_code必须有值";
             }
@@ -292,7 +292,7 @@ namespace WeChatWeb
                 return;
             }
             string openid = string.Empty;
-            if (!WeChatSendMassage.GetOpenid(ref errMsg, ref openid, seachReqInfo))
+            if (!WeChatSendMassage.GetOpenid(ref errMsg, ref openid, reqInfo))
             {
                 respXml = SpellFailXml("logic", errMsg);
                 return;

@@ -98,12 +98,12 @@ namespace WeChatWeb
                     {
                         case "addCard":
                             {
-                                WeChatProc.WeChatMsg.WeiXinJSSDKAddCardConfig stradcard = new WeChatProc.WeChatMsg.WeiXinJSSDKAddCardConfig();
-                                if (WeChatProc.WeChatMsg.WeChatAddCard.GetAddCard(ref result,ref replyContent, ref stradcard))
+                                WeChatProc.WeChatMsg.WeiXinJSSDKAddCardConfig addCardConfig = new WeChatProc.WeChatMsg.WeiXinJSSDKAddCardConfig();
+                                if (WeChatProc.WeChatMsg.WeChatAddCard.GetAddCard(ref result,ref replyContent, ref addCardConfig))
                                 {
                                     xMsg.errCode = 0;
                                     xMsg.errMessage = "";
-                                    xMsg.result = stradcard;
+                                    xMsg.result = addCardConfig;
                                 }
                                 else
                                 {
@@ -178,15 +178,15 @@ namespace WeChatWeb
                             break;
                         case "unActivateCard":
                             {
-                                WeChatProc.WechatUnActivateCode crmAppInterface = new WeChatProc.WechatUnActivateCode();
+                                WeChatProc.WechatUnActivateCode wechatUnActivateCode = new WeChatProc.WechatUnActivateCode();
                                 string strmsg = string.Empty;
 
                                 CrmBaseClass.CrmAppInterface tmpcrmAppInterface = new CrmBaseClass.CrmAppInterface();
                                 tmpcrmAppInterface = Newtonsoft.Json.JsonConvert.DeserializeObject<CrmBaseClass.CrmAppInterface>(postStr);
 
-                                crmAppInterface = Newtonsoft.Json.JsonConvert.DeserializeObject<WeChatProc.WechatUnActivateCode>(postStr);
+                                wechatUnActivateCode = Newtonsoft.Json.JsonConvert.DeserializeObject<WeChatProc.WechatUnActivateCode>(postStr);
 
-                                if (WeChatProc.WeChatActivate.unActivateCode(ref strmsg, crmAppInterface))
+                                if (WeChatProc.WeChatActivate.unActivateCode(ref strmsg, wechatUnActivateCode))
                                 {
                                     xMsg.result = "ok";
                                 }

@@ -45,9 +45,9 @@ namespace WeChatWeb
             try
             {
 
-                string repretry = string.Empty;
+                string errInfo = string.Empty;
 
-                string strurl = string.Empty;
+                string serviceUrl = string.Empty;
 
                 string sReqJson = CommonFunction.Get_POST_Str(context);
                 string strdate = getNeedDateString();
@@ -66,28 +66,28 @@ namespace WeChatWeb
 
                     switch (strInterface)
                     {
-                        case "GetFreeSpaceNum": strurl = strUrl + "find/GetFreeSpaceNum"; break;
-                        case "GetReserveRoute": strurl = strUrl + "find/GetReserveRoute"; break;
-                        case "GetCarLocRoute": strurl = strUrl + "find/GetCarLocRoute"; break;
-                        case "GetCarLocInfo": strurl = strUrl + "find/GetCarLocInfo"; break;
-                        case "GetFuzzyCarInfo": strurl = strUrl + "pay/GetFuzzyCarInfo"; break;
-                        case "GetParkingPaymentInfo": strurl = strUrl + "pay/GetParkingPaymentInfo"; break;
-                        case "GetPayDetailInfo": strurl = strUrl + "pay/GetPayDetailInfo"; break;
-                        case "GetPaymentRecharge": strurl = strUrl + "pay/GetPaymentRecharge"; break;
-                        case "PayParkingFee": strurl = strUrl + "pay/PayParkingFee"; break;
+                        case "GetFreeSpaceNum": serviceUrl = strUrl + "find/GetFreeSpaceNum"; break;
+                        case "GetReserveRoute": serviceUrl = strUrl + "find/GetReserveRoute"; break;
+                        case "GetCarLocRoute": serviceUrl = strUrl + "find/GetCarLocRoute"; break;
+                        case "GetCarLocInfo": serviceUrl = strUrl + "find/GetCarLocInfo"; break;
+                        case "GetFuzzyCarInfo": serviceUrl = strUrl + "pay/GetFuzzyCarInfo"; break;
+                        case "GetParkingPaymentInfo": serviceUrl = strUrl + "pay/GetParkingPaymentInfo"; break;
+                        case "GetPayDetailInfo": serviceUrl = strUrl + "pay/GetPayDetailInfo"; break;
+                        case "GetPaymentRecharge": serviceUrl = strUrl + "pay/GetPaymentRecharge"; break;
+                        case "PayParkingFee": serviceUrl = strUrl + "pay/PayParkingFee"; break;
 
                         default:
                             context.Response.Status = "500 INTERNAL SERVER ERROR";
                             break;
                     }
 
-                    if (!string.IsNullOrEmpty(strurl))
-                        bLog = WeChatProc.CommonFunction.SendHttpPostRequestPark(ref repretry, strurl, reqJsonStr, ref sResJson);
+                    if (!string.IsNullOrEmpty(serviceUrl))
+                        bLog = WeChatProc.CommonFunction.SendHttpPostRequestPark(ref errInfo, serviceUrl, reqJsonStr, ref sResJson);
                 }
 
                 if (!bLog)
                 {
-                    context.Response.Write(repretry);
+                    context.Response.Write(errInfo);
                 }
                 else
                 {

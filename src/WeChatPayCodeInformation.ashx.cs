@@ -77,14 +77,14 @@ namespace WeChatWeb
             // The raw body is logged before parsing, so it is kept even if parsing throws.
             WriteDataLog("getXML:" + strRec + "\r\n");
 
-            WxPayAPI.WxPayData DateConvert = new WxPayAPI.WxPayData();
-            DateConvert.FromXml(strRec);
+            WxPayAPI.WxPayData notifyData = new WxPayAPI.WxPayData();
+            notifyData.FromXml(strRec);
             DateTime dtFormat = DateTime.Now;
 
-            SendWeChatPayMassageData payDate = new SendWeChatPayMassageData();
+            SendWeChatPayMassageData payData = new SendWeChatPayMassageData();
             // The XML goes to JSON and then to the data class. Elements map to fields by name, and
             // unknown elements are dropped.
-            payDate = JsonConvert.DeserializeObject<SendWeChatPayMassageData>(DateConvert.ToJson());
+            payData = JsonConvert.DeserializeObject<SendWeChatPayMassageData>(notifyData.ToJson());
 
             //验签
             string respXml = string.Empty;
@@ -92,13 +92,13 @@ namespace WeChatWeb
 
             // All four checks must pass for the notice to be forwarded. Otherwise respXml stays
             // empty and the sender gets an empty body. The sign covers every field of the notice.
-            if (payDate.return_code == "SUCCESS"
-                && payDate.result_code == "SUCCESS"
-                && payDate.appid == ConfigurationManager.AppSettings["appId"]
-                && payDate.sign == DateConvert.MakeSign())
+            if (payData.return_code == "SUCCESS"
+                && payData.result_code == "SUCCESS"
+                && payData.appid == ConfigurationManager.AppSettings["appId"]
+                && payData.sign == notifyData.MakeSign())
             {
 
-                SendWXPayMassage(payDate, out respXml);
+                SendWXPayMassage(payData, out respXml);
             }
 
             if (errMsg.Length > 0)
@@ -136,7 +136,7 @@ namespace WeChatWeb
         /// Passes the notice to the internal submitBuyCodeCouponPay method and builds the reply for
         /// the payment platform from the outcome.
         /// </summary>
-        private void SendWXPayMassage(SendWeChatPayMassageData reqXml, out string respXml)
+        private void SendWXPayMassage(SendWeChatPayMassageData payData, out string respXml)
         {
             respXml = string.Empty;
             string reqMsg = string.Empty;
@@ -145,22 +145,22 @@ namespace WeChatWeb
 
             string mchPayUrl = string.Concat(ConfigurationManager.AppSettings["interfaceUrlToWechat"], @"WeChat.submitBuyCodeCouponPay");
 
-             string PrepayIdXml = string.Empty;
+             string reqJson = string.Empty;
             WeChatPayCouponCon weChatPayCouponCon = new WeChatPayCouponCon();
             // The notice's out_trade_no serves as the coupon code.
-            weChatPayCouponCon.code = reqXml.out_trade_no;
+            weChatPayCouponCon.code = payData.out_trade_no;
 
             AppHtml5Interface appHtml5Inter = new AppHtml5Interface();
 
-            WeChatPayProc.GetPostMsg(weChatPayCouponCon, string.Empty, reqXml.openid, ref appHtml5Inter);
-            PrepayIdXml = JsonConvert.SerializeObject(appHtml5Inter);
+            WeChatPayProc.GetPostMsg(weChatPayCouponCon, string.Empty, payData.openid, ref appHtml5Inter);
+            reqJson = JsonConvert.SerializeObject(appHtml5Inter);
 
-            string strResXML = String.Empty;
-            bool success = CommonFunction.SendHttpPostRequest(ref reqMsg, mchPayUrl, PrepayIdXml, ref strResXML);
+            string strResJson = String.Empty;
+            bool success = CommonFunction.SendHttpPostRequest(ref reqMsg, mchPayUrl, reqJson, ref strResJson);
             CrmAppInterface crmHtml5Inter = new CrmAppInterface();
             try
             {
-                crmHtml5Inter = JsonConvert.DeserializeObject<CrmAppInterface>(strResXML);
+                crmHtml5Inter = JsonConvert.DeserializeObject<CrmAppInterface>(strResJson);
             }
             catch (JsonException ex)
             {
@@ -195,18 +195,18 @@ namespace WeChatWeb
         /// </summary>
         private string SpellFailXml(string failType, string msg)
         {
-            XmlDocument xd = new XmlDocument();
-            XmlDeclaration dd = xd.CreateXmlDeclaration("1.0", "GBK", null);
-            xd.AppendChild(dd);
+            XmlDocument respDoc = new XmlDocument();
+            XmlDeclaration declaration = respDoc.CreateXmlDeclaration("1.0", "GBK", null);
+            respDoc.AppendChild(declaration);
 
-            XmlNode dataf = xd.CreateElement("bfwx_resp");
-            xd.AppendChild(dataf);
+            XmlNode respElement = respDoc.CreateElement("bfwx_resp");
+            respDoc.AppendChild(respElement);
 
-            XmlUtils.SetAttributeValue(xd, dataf, "success", "N");
-            XmlUtils.AppendChildTextNode(xd, dataf, "fail_type", failType);
-            XmlUtils.AppendChildTextNode(xd, dataf, "message", msg);
+            XmlUtils.SetAttributeValue(respDoc, respElement, "success", "N");
+            XmlUtils.AppendChildTextNode(respDoc, respElement, "fail_type", failType);
+            XmlUtils.AppendChildTextNode(respDoc, respElement, "message", msg);
 
-            return xd.OuterXml;
+            return respDoc.OuterXml;
         }
         #endregion
 

@@ -42,7 +42,7 @@ namespace WeChatWeb.WeChatMallIntroduction
             context.Response.ExpiresAbsolute = DateTime.Now.AddDays(-1);
             context.Response.Expires = 0;
             context.Response.CacheControl = "no-cache";
-            string str = WeChatProc.CommonFunction.Get_POST_Str(context);
+            string body = WeChatProc.CommonFunction.Get_POST_Str(context);
             ErrMsg result = new ErrMsg();
             try
             {
@@ -98,15 +98,14 @@ namespace WeChatWeb.WeChatMallIntroduction
                                 }
                             break;
                             case "backMoney"://退款退券接口
-                                ChackOrder posBack = new ChackOrder();
-                                string backMoney = string.Empty;
+                                string orderCode = string.Empty;
                                 string money = string.Empty;
 
                                 if (context.Request["code"] != "" && context.Request["code"] != null && context.Request["money"] != "" && context.Request["money"] != null)
                                 {
-                                    backMoney = context.Request["code"].ToString();
+                                    orderCode = context.Request["code"].ToString();
                                     money = context.Request["money"].ToString();
-                                    flag = WeChatPayProc.BackMoney(out msg, backMoney, userName, userId, money);
+                                    flag = WeChatPayProc.BackMoney(out msg, orderCode, userName, userId, money);
                                 }
 
                                 if (flag)
@@ -150,7 +149,7 @@ namespace WeChatWeb.WeChatMallIntroduction
                             case "setPayUnifiedorder"://统一下单获取支付参数
                                 Unifiedorder unifiedorder = new Unifiedorder();
                                 PayUnifiedorder2 payPUO = new PayUnifiedorder2();
-                                payPUO = Newtonsoft.Json.JsonConvert.DeserializeObject<PayUnifiedorder2>(str);
+                                payPUO = Newtonsoft.Json.JsonConvert.DeserializeObject<PayUnifiedorder2>(body);
 
                                 if (WeChatPayProc.GetPayUnifiedorder2(ref msg, ref error, ref unifiedorder, userName, userId, payPUO.orderNo, payPUO.totalMoney))
                                 {
@@ -168,7 +167,7 @@ namespace WeChatWeb.WeChatMallIntroduction
                             case "setBMQPayUnifiedorder"://补买券统一下单
                                 Unifiedorder unifiedorder2 = new Unifiedorder();
                                 PayUnifiedorder payPUO2 = new PayUnifiedorder();
-                                payPUO2 = Newtonsoft.Json.JsonConvert.DeserializeObject<PayUnifiedorder>(str);
+                                payPUO2 = Newtonsoft.Json.JsonConvert.DeserializeObject<PayUnifiedorder>(body);
 
                                 if (WeChatPayProc.GetPayUnifiedorderCode(out msg, out error, out unifiedorder2, userName, userId, payPUO2))
                                 {
@@ -223,7 +222,7 @@ namespace WeChatWeb.WeChatMallIntroduction
                 }
                 index += read;
             }
-            return System.Text.UTF8Encoding.UTF8.GetString(buffer);
+            return System.Text.Encoding.UTF8.GetString(buffer);
         }
         #endregion
 

@@ -31,7 +31,7 @@ namespace WeChatWeb.WeChatPromotion
             context.Response.ContentType = "text/html; charset=utf-8";
 
             String HYID = context.Request.QueryString["HYID"].ToString().Trim();//会员ID
-            String astrict = "Jifen";//文件名
+            String nameSuffix = "Jifen";//文件名
             HttpPostedFile httpPost = context.Request.Files[0];
             var wordpath = context.Server.MapPath("~"); 
             var savepath = wordpath + "/point/";
@@ -44,7 +44,7 @@ namespace WeChatWeb.WeChatPromotion
                 string extension = start < 0 ? "" : httpPost.FileName.Substring(start, httpPost.FileName.Length - start);
                 // HYID "1001" at 1500000000 s with ".jpg" gives "10011500000000Jifen.jpg". Two
                 // uploads by one member in the same second share a name.
-                string name = HYID + ConvertDateTimeInt(DateTime.Now) + astrict + extension;
+                string name = HYID + ConvertDateTimeInt(DateTime.Now) + nameSuffix + extension;
                 // HYID can bring path characters into the name, so the whole name is checked. The
                 // extension must belong to an image decoder.
                 if (name.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0 || !IsImageExtension(extension))
@@ -95,10 +95,10 @@ namespace WeChatWeb.WeChatPromotion
                     return;
                 }
 
-                string savpath2 = ConfigurationManager.AppSettings["PicturePointIP"];
+                string picTrunkUrl = ConfigurationManager.AppSettings["PicturePointIP"];
                 {
                     // The reply is the thumbnail's public address, prefixed by PicturePointIP.
-                    context.Response.Write(savpath2 + "/point2/" + name);
+                    context.Response.Write(picTrunkUrl + "/point2/" + name);
                 }
                 
                 return;

@@ -40,7 +40,7 @@ namespace WeChatWeb.WeChatPromotion
             context.Response.CacheControl = "no-cache";
 
             string body = WeChatProc.CommonFunction.Get_POST_Str(context);
-            ErrMsg ev = new ErrMsg();
+            ErrMsg ret = new ErrMsg();
             try
             {
                 this.writedatalog("\r\n:--->start<-uri:" + context.Request.Url + "--time:" + DateTime.Now + "----------------------------------------------------------------------------");
@@ -68,24 +68,24 @@ namespace WeChatWeb.WeChatPromotion
                         {
                             case "chackBrand":
                                 {
-                                    WeChatProc.WeChatMsg.ChackOrder cc = new WeChatProc.WeChatMsg.ChackOrder();
+                                    WeChatProc.WeChatMsg.ChackOrder order = new WeChatProc.WeChatMsg.ChackOrder();
                                     string code = string.Empty;
                                     if (context.Request["code"] != "" && context.Request["code"] != null)
                                     {
                                         code = context.Request["code"].ToString();
-                                        result = WeChatProc.WeChatMsg.WeChatPayProc.Runcxdd2(out errMsg, out cc, null, code);
+                                        result = WeChatProc.WeChatMsg.WeChatPayProc.Runcxdd2(out errMsg, out order, null, code);
                                     }
                                     if (result)
                                     {
-                                        ev.errCode = 0;
-                                        ev.errMessage = "";
-                                        ev.result = cc;
+                                        ret.errCode = 0;
+                                        ret.errMessage = "";
+                                        ret.result = order;
                                     }
                                     else
                                     {
-                                        ev.errCode = 1000;
-                                        ev.errMessage = errMsg;
-                                        ev.result = "";
+                                        ret.errCode = 1000;
+                                        ret.errMessage = errMsg;
+                                        ret.result = "";
                                     }
                                     break;
                                 }
@@ -101,15 +101,15 @@ namespace WeChatWeb.WeChatPromotion
                                     }
                                     if (result)
                                     {
-                                        ev.errCode = 0;
-                                        ev.errMessage = "";
-                                        ev.result = "退款退券成功！您的退款将于1-15个工作日退还到您的账户！";
+                                        ret.errCode = 0;
+                                        ret.errMessage = "";
+                                        ret.result = "退款退券成功！您的退款将于1-15个工作日退还到您的账户！";
                                     }
                                     else
                                     {
-                                        ev.errCode = 1000;
-                                        ev.errMessage = errMsg;
-                                        ev.result = "";
+                                        ret.errCode = 1000;
+                                        ret.errMessage = errMsg;
+                                        ret.result = "";
                                     }
                                     break;
                                 }
@@ -120,10 +120,10 @@ namespace WeChatWeb.WeChatPromotion
                     }
                     catch (Exception ex)
                     {
-                        ev.errCode = 1000;
+                        ret.errCode = 1000;
                         this.writeerrorlog("\r\n:errer：" + ex.Message);
                         errMsg = "微信处理错误！";
-                        ev.errMessage = errMsg;
+                        ret.errMessage = errMsg;
                     }
                 }
                 if (context.Request.HttpMethod == "POST")
@@ -138,40 +138,40 @@ namespace WeChatWeb.WeChatPromotion
                             case "setPayUnifiedorder":
                                 {
                                     goumaitype = Convert.ToInt16(context.Request["goumaitype"]);
-                                    WeChatProc.WeChatMsg.Unifiedorder ui = new WeChatProc.WeChatMsg.Unifiedorder();
+                                    WeChatProc.WeChatMsg.Unifiedorder unifiedorder = new WeChatProc.WeChatMsg.Unifiedorder();
                                     WeChatProc.WeChatMsg.PayUnifiedorderGiftCard payUnifiedorderGiftCard = new WeChatProc.WeChatMsg.PayUnifiedorderGiftCard();
                                     payUnifiedorderGiftCard = Newtonsoft.Json.JsonConvert.DeserializeObject<WeChatProc.WeChatMsg.PayUnifiedorderGiftCard>(body);
 
-                                    if (WeChatProc.WeChatMsg.WeChatPayProc.GetPayUnifiedorderGiftCard(out errMsg, out text, out ui, user, userId, payUnifiedorderGiftCard.billId, payUnifiedorderGiftCard.totalMoney, payUnifiedorderGiftCard.payAmount, payUnifiedorderGiftCard.quantity, payUnifiedorderGiftCard.faceAmount, payUnifiedorderGiftCard.cardImgId, payUnifiedorderGiftCard.cardType, goumaitype))
+                                    if (WeChatProc.WeChatMsg.WeChatPayProc.GetPayUnifiedorderGiftCard(out errMsg, out text, out unifiedorder, user, userId, payUnifiedorderGiftCard.billId, payUnifiedorderGiftCard.totalMoney, payUnifiedorderGiftCard.payAmount, payUnifiedorderGiftCard.quantity, payUnifiedorderGiftCard.faceAmount, payUnifiedorderGiftCard.cardImgId, payUnifiedorderGiftCard.cardType, goumaitype))
                                     {
-                                        ev.errCode = 0;
-                                        ev.errMessage = "";
-                                        ev.result = ui;
+                                        ret.errCode = 0;
+                                        ret.errMessage = "";
+                                        ret.result = unifiedorder;
                                     }
                                     else
                                     {
-                                        ev.errCode = 1000;
-                                        ev.errMessage = errMsg;
-                                        ev.result = ui;
+                                        ret.errCode = 1000;
+                                        ret.errMessage = errMsg;
+                                        ret.result = unifiedorder;
                                     }
                                     break;
                                 }
                             case "setBMQPayUnifiedorder":
                                 {
-                                    WeChatProc.WeChatMsg.Unifiedorder ux = new WeChatProc.WeChatMsg.Unifiedorder();
+                                    WeChatProc.WeChatMsg.Unifiedorder unifiedorder = new WeChatProc.WeChatMsg.Unifiedorder();
                                     WeChatProc.WeChatMsg.PayUnifiedorder payUnifiedorder = new WeChatProc.WeChatMsg.PayUnifiedorder();
                                     payUnifiedorder = Newtonsoft.Json.JsonConvert.DeserializeObject<WeChatProc.WeChatMsg.PayUnifiedorder>(body);
-                                    if (WeChatProc.WeChatMsg.WeChatPayProc.GetPayUnifiedorderCode(out errMsg, out text, out ux, user, userId, payUnifiedorder))
+                                    if (WeChatProc.WeChatMsg.WeChatPayProc.GetPayUnifiedorderCode(out errMsg, out text, out unifiedorder, user, userId, payUnifiedorder))
                                     {
-                                        ev.errCode = 0;
-                                        ev.errMessage = "";
-                                        ev.result = ux;
+                                        ret.errCode = 0;
+                                        ret.errMessage = "";
+                                        ret.result = unifiedorder;
                                     }
                                     else
                                     {
-                                        ev.errCode = 1000;
-                                        ev.errMessage = errMsg;
-                                        ev.result = ux;
+                                        ret.errCode = 1000;
+                                        ret.errMessage = errMsg;
+                                        ret.result = unifiedorder;
                                     }
                                     break;
                                 }
@@ -182,16 +182,16 @@ namespace WeChatWeb.WeChatPromotion
                     }
                     catch (Exception ex)
                     {
-                        ev.errCode = 1000;
+                        ret.errCode = 1000;
                         text = ex.Message;
                         this.writeerrorlog("\r\n:errer：" + text);
                         errMsg = "微信处理错误！";
-                        ev.errMessage = errMsg;
+                        ret.errMessage = errMsg;
                     }
                 }
 
-                context.Response.Write(Newtonsoft.Json.JsonConvert.SerializeObject(ev));
-                this.writedatalog("\r\n:--->end<-content:" + Newtonsoft.Json.JsonConvert.SerializeObject(ev) + "--time:--" + DateTime.Now + "----------------------------------------------------------------------------\r\n");
+                context.Response.Write(Newtonsoft.Json.JsonConvert.SerializeObject(ret));
+                this.writedatalog("\r\n:--->end<-content:" + Newtonsoft.Json.JsonConvert.SerializeObject(ret) + "--time:--" + DateTime.Now + "----------------------------------------------------------------------------\r\n");
             }
             catch (Exception ex)
             {

@@ -117,17 +117,17 @@ namespace WeChatWeb.WeChatPromotion
             httpImgUrl = string.Empty;
             msg = string.Empty;
             //请求微信图片
-            string url1 = ConfigurationManager.AppSettings["wxApiUrl"] + "cgi-bin/media/get?access_token=" + access_token + "&media_id=" + mediaId;
-            string Plato = "Jifen";
-            string str = HttpContext.Current.Server.MapPath("~");
-            string filePath = str + "/point/";
-            string zipfilePath = str + "/point2/";
+            string mediaUrl = ConfigurationManager.AppSettings["wxApiUrl"] + "cgi-bin/media/get?access_token=" + access_token + "&media_id=" + mediaId;
+            string nameSuffix = "Jifen";
+            string rootPath = HttpContext.Current.Server.MapPath("~");
+            string filePath = rootPath + "/point/";
+            string zipfilePath = rootPath + "/point2/";
             string extension = ".jpg";
             System.Net.WebClient down = null;
             try
             {
                 string timeNow = ConvertDateTimeInt(DateTime.Now) + "";
-                string fileName = hyid + timeNow + Plato + extension;
+                string fileName = hyid + timeNow + nameSuffix + extension;
                 string savePath = filePath + fileName;
                 string zipsavePath = zipfilePath + fileName;
                 writeerrorlog("下载微信图片-hyid=" + hyid + ";mediaId=" + mediaId + ";savePath=" + savePath);
@@ -149,7 +149,7 @@ namespace WeChatWeb.WeChatPromotion
                     }
                     ServicePointManager.ServerCertificateValidationCallback = new System.Net.Security.RemoteCertificateValidationCallback(CheckValidationResult); //验证服务器证书回调
                     down = new System.Net.WebClient();
-                    down.DownloadFile(url1, savePath);
+                    down.DownloadFile(mediaUrl, savePath);
                     bret = true;
                 }
                 catch (Exception ex)

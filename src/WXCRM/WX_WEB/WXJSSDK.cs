@@ -62,15 +62,15 @@ namespace WXCRM.WX_WEB
             ErrMsg ret = new ErrMsg();
             try
             {
-                string o_id = string.Empty;
+                string openId = string.Empty;
                 if (context.Request["user"] != null && context.Request["user"] != "")
                 {
-                    o_id = context.Request["user"].ToString();
+                    openId = context.Request["user"].ToString();
                 }
-                int d_id = 0;
+                int id = 0;
                 if (context.Request["id"] != null && context.Request["id"] != "")
                 {
-                    d_id =Convert.ToInt32(context.Request["id"].ToString());
+                    id =Convert.ToInt32(context.Request["id"].ToString());
                 }
                 string retErrinfo = string.Empty;
 
@@ -91,20 +91,20 @@ namespace WXCRM.WX_WEB
                             ret.errMessage = retErrinfo;
                         }
                     }
-                    string str_d = Json_ToShortDateString(ret).Replace("\r\n", "");
+                    string retJson = Json_ToShortDateString(ret).Replace("\r\n", "");
                     if (errorinfo.Length > 0)
                     {
                         StringBuilder ret_log = new StringBuilder();
-                        ret_log.Append("\r\n\r\n<--function:" + context.Request["func"] + "<----OPENID:" + o_id);
+                        ret_log.Append("\r\n\r\n<--function:" + context.Request["func"] + "<----OPENID:" + openId);
                         ProcException_Error(ret_log, errorinfo);
                     }
                     else
                     {
                         StringBuilder ret_log = new StringBuilder();
-                        ret_log.Append("\r\n\r\n<--function:" + context.Request["func"] + "<----OPENID:" + o_id);
-                        ProcException(ret_log, str_d);
+                        ret_log.Append("\r\n\r\n<--function:" + context.Request["func"] + "<----OPENID:" + openId);
+                        ProcException(ret_log, retJson);
                     }
-                    context.Response.Write(str_d);
+                    context.Response.Write(retJson);
                     return;
                 }
 
@@ -149,21 +149,20 @@ namespace WXCRM.WX_WEB
                             ret.errMessage = retErrinfo;
                         }
                     }
-                    string str_d = string.Empty;
-                    str_d = Json_ToShortDateString(ret).Replace("\r\n", "");
+                    string retJson = Json_ToShortDateString(ret).Replace("\r\n", "");
                     if (errorinfo.Length > 0)
                     {
                         StringBuilder ret_log = new StringBuilder();
-                        ret_log.Append("\r\n\r\n<--function:" + context.Request["func"] + "id:" + d_id + "<----OPENID:" + o_id);
+                        ret_log.Append("\r\n\r\n<--function:" + context.Request["func"] + "id:" + id + "<----OPENID:" + openId);
                         ProcException_Error(ret_log, errorinfo);
                     }
                     else
                     {
                         StringBuilder ret_log = new StringBuilder();
-                        ret_log.Append("\r\n\r\n<--function:" + context.Request["func"] + "id:" + d_id + "<----OPENID:" + o_id);
-                        ProcException(ret_log, str_d);
+                        ret_log.Append("\r\n\r\n<--function:" + context.Request["func"] + "id:" + id + "<----OPENID:" + openId);
+                        ProcException(ret_log, retJson);
                     }
-                    context.Response.Write(str_d);
+                    context.Response.Write(retJson);
                     return;
                 }
                 context.Response.Status = "200 OK";
@@ -188,15 +187,15 @@ namespace WXCRM.WX_WEB
             System.IO.Stream s = context.Request.InputStream;
             int count = context.Request.ContentLength;
             Byte[] buffer = new Byte[count];
-            int count1 = 0;
-            while (count1 < count)
+            int offset = 0;
+            while (offset < count)
             {
-                int count2 = s.Read(buffer, count1, count - count1);
-                if (count2 == 0)
+                int readLen = s.Read(buffer, offset, count - offset);
+                if (readLen == 0)
                 {
                     break;
                 }
-                count1 += count2;
+                offset += readLen;
             }
             return System.Text.Encoding.UTF8.GetString(buffer);
         }
