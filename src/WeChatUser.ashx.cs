@@ -306,13 +306,11 @@ namespace WeChatWeb
             DateTime now = DateTime.Now;
             if (now.Hour < 3)
             {
-                now = DateTime.Now;
                 now = now.AddDays(-1);
                 return now.ToString("yyyyMMdd");
             }
             else
             {
-                now = DateTime.Now;
                 return now.ToString("yyyyMMdd");
             }
         }
