@@ -139,9 +139,9 @@ namespace WeChatProc
             WxPayAPI.WxPayData request = new WxPayAPI.WxPayData();
             request.SetValue("mch_id", data.mch_id);
             request.SetValue("auth_code", data.auth_code);
-            string text;
+            string replyText;
             WxPayAPI.WxPayData reply;
-            if (!WeChatMsg.WeChatPayProc.Call(out err, out text, "tools/authcodetoopenid", request, null, out reply))
+            if (!WeChatMsg.WeChatPayProc.Call(out err, out replyText, "tools/authcodetoopenid", request, null, out reply))
                 return false;
             openid = reply.GetValue("openid");
             if (openid.Length > 0)

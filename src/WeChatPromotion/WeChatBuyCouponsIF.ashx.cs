@@ -73,7 +73,7 @@ namespace WeChatWeb.WeChatPromotion
                 }
                 if (context.Request.HttpMethod == "GET")
                 {
-                    string p = string.Empty;
+                    string replyText = string.Empty;
                     bool blRet = false;
 
                     string CommParm2 = Get_POST_Str(context);
@@ -147,7 +147,7 @@ namespace WeChatWeb.WeChatPromotion
                 }
                 else if (context.Request.HttpMethod == "POST")
                 {
-                    string p = string.Empty;
+                    string replyText = string.Empty;
                     string CommParm2 = string.Empty;
                     try
                     {
@@ -158,7 +158,7 @@ namespace WeChatWeb.WeChatPromotion
                                 WeChatProc.WeChatMsg.Unifiedorder order = new WeChatMsg.Unifiedorder();
                                 WeChatProc.WeChatMsg.PayUnifiedorder orderdata = new WeChatMsg.PayUnifiedorder();
                                 orderdata = JsonConvert.DeserializeObject<WeChatProc.WeChatMsg.PayUnifiedorder>(CommParm);
-                                bool blRet = WeChatProc.WeChatMsg.WeChatPayProc.GetPayUnifiedorder(out errMsg, out p, out order, WX_U_ACC, userid, orderdata.couponId, orderdata.billId,orderdata.storeId, orderdata.couponNumber, orderdata.totalMoney, orderdata.couponMoney,orderdata.validDate.Date);
+                                bool blRet = WeChatProc.WeChatMsg.WeChatPayProc.GetPayUnifiedorder(out errMsg, out replyText, out order, WX_U_ACC, userid, orderdata.couponId, orderdata.billId,orderdata.storeId, orderdata.couponNumber, orderdata.totalMoney, orderdata.couponMoney,orderdata.validDate.Date);
                                 if (blRet)
                                 {
                                     ret.errCode = 0;
@@ -176,7 +176,7 @@ namespace WeChatWeb.WeChatPromotion
                                 WeChatProc.WeChatMsg.Unifiedorder order1 = new WeChatMsg.Unifiedorder();
                                 WeChatProc.WeChatMsg.PayUnifiedorder orderdata1 = new WeChatMsg.PayUnifiedorder();
                                 orderdata1 = JsonConvert.DeserializeObject<WeChatProc.WeChatMsg.PayUnifiedorder>(CommParm);
-                                if (WeChatProc.WeChatMsg.WeChatPayProc.GetPayUnifiedorderCode(out errMsg, out p, out order1, WX_U_ACC, userid, orderdata1))
+                                if (WeChatProc.WeChatMsg.WeChatPayProc.GetPayUnifiedorderCode(out errMsg, out replyText, out order1, WX_U_ACC, userid, orderdata1))
                                 {
 
                                     ret.errCode = 0;

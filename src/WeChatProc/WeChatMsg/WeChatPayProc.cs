@@ -82,19 +82,19 @@ namespace WeChatProc.WeChatMsg
         /// <summary>
         /// Coupon purchase; its notice goes to WeChatPayInformation.ashx.
         /// </summary>
-        public static bool GetPayUnifiedorder(out string errMsg, out string p, out Unifiedorder order, string user, string userId, string couponId, string billId, string storeId, int couponNumber, decimal totalMoney, decimal couponMoney, DateTime validDate)
+        public static bool GetPayUnifiedorder(out string errMsg, out string replyText, out Unifiedorder order, string user, string userId, string couponId, string billId, string storeId, int couponNumber, decimal totalMoney, decimal couponMoney, DateTime validDate)
         {
             string attach = JsonConvert.SerializeObject(new { type = "coupon", userId, couponId, storeId, couponNumber, couponMoney, validDate = validDate.ToString("yyyy-MM-dd") });
-            return Unify(out errMsg, out p, out order, user, billId, totalMoney, "优惠券", attach, "WeChatPayInformation.ashx");
+            return Unify(out errMsg, out replyText, out order, user, billId, totalMoney, "优惠券", attach, "WeChatPayInformation.ashx");
         }
 
         /// <summary>
         /// Code coupon purchase; its notice goes to WeChatPayCodeInformation.ashx.
         /// </summary>
-        public static bool GetPayUnifiedorderCode(out string errMsg, out string p, out Unifiedorder order, string user, string userId, PayUnifiedorder data)
+        public static bool GetPayUnifiedorderCode(out string errMsg, out string replyText, out Unifiedorder order, string user, string userId, PayUnifiedorder data)
         {
             string attach = JsonConvert.SerializeObject(new { type = "code", userId, data.couponId, data.storeId, data.couponNumber, data.couponMoney, validDate = data.validDate.ToString("yyyy-MM-dd") });
-            return Unify(out errMsg, out p, out order, user, data.billId, data.totalMoney, "优惠券", attach, "WeChatPayCodeInformation.ashx");
+            return Unify(out errMsg, out replyText, out order, user, data.billId, data.totalMoney, "优惠券", attach, "WeChatPayCodeInformation.ashx");
         }
 
         /// <summary>
@@ -113,16 +113,16 @@ namespace WeChatProc.WeChatMsg
         /// <summary>
         /// Gift card purchase: payAmount is paid; its notice goes to WeChatPayInformation.ashx.
         /// </summary>
-        public static bool GetPayUnifiedorderGiftCard(out string errMsg, out string p, out Unifiedorder order, string user, string userId, string billId, decimal totalMoney, decimal payAmount, int quantity, decimal faceAmount, string cardImgId, string cardType, int goumaitype)
+        public static bool GetPayUnifiedorderGiftCard(out string errMsg, out string replyText, out Unifiedorder order, string user, string userId, string billId, decimal totalMoney, decimal payAmount, int quantity, decimal faceAmount, string cardImgId, string cardType, int goumaitype)
         {
             string attach = JsonConvert.SerializeObject(new { type = "giftcard", userId, totalMoney, quantity, faceAmount, cardImgId, cardType, goumaitype });
-            return Unify(out errMsg, out p, out order, user, billId, payAmount, "礼品卡", attach, "WeChatPayInformation.ashx");
+            return Unify(out errMsg, out replyText, out order, user, billId, payAmount, "礼品卡", attach, "WeChatPayInformation.ashx");
         }
 
         /// <summary>
         /// pay/unifiedorder (JSAPI) for the user's openid, then the signed parameters for the page.
         /// </summary>
-        private static bool Unify(out string errMsg, out string p, out Unifiedorder order, string openid, string outTradeNo, decimal money, string body, string attach, string notifyPage)
+        private static bool Unify(out string errMsg, out string replyText, out Unifiedorder order, string openid, string outTradeNo, decimal money, string body, string attach, string notifyPage)
         {
             order = new Unifiedorder();
             HttpContext context = HttpContext.Current;
@@ -136,7 +136,7 @@ namespace WeChatProc.WeChatMsg
             data.SetValue("attach", attach);
             data.SetValue("notify_url", ConfigurationManager.AppSettings["payNotifyUrl"] + notifyPage);
             WxPayData reply;
-            if (!Call(out errMsg, out p, "pay/unifiedorder", data, null, out reply))
+            if (!Call(out errMsg, out replyText, "pay/unifiedorder", data, null, out reply))
                 return false;
             WxPayData js = new WxPayData();
             js.SetValue("appId", ConfigurationManager.AppSettings["appId"]);
@@ -164,9 +164,9 @@ namespace WeChatProc.WeChatMsg
                 data.SetValue("transaction_id", transactionId);
             else
                 data.SetValue("out_trade_no", outTradeNo);
-            string text;
+            string replyText;
             WxPayData reply;
-            if (!Call(out errMsg, out text, "pay/orderquery", data, null, out reply))
+            if (!Call(out errMsg, out replyText, "pay/orderquery", data, null, out reply))
                 return false;
             order.out_trade_no = reply.GetValue("out_trade_no");
             order.transaction_id = reply.GetValue("transaction_id");
@@ -205,9 +205,9 @@ namespace WeChatProc.WeChatMsg
             string certificate = ConfigurationManager.AppSettings["SSLCERT_PATH"];
             if (!string.IsNullOrEmpty(certificate) && !Path.IsPathRooted(certificate))
                 certificate = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, certificate);
-            string text;
+            string replyText;
             WxPayData reply;
-            bool ok = Call(out errMsg, out text, "secapi/pay/refund", data, certificate, out reply);
+            bool ok = Call(out errMsg, out replyText, "secapi/pay/refund", data, certificate, out reply);
             CommonFunction.InterfaceLog.Info("WeChatPay-BackMoney", user, userId, outTradeNo, money, ok ? "OK" : errMsg);
             return ok;
         }
@@ -225,13 +225,13 @@ namespace WeChatProc.WeChatMsg
 
         /// <summary>
         /// Adds appid, mch_id (unless given), nonce_str and sign, posts the XML to wxPayUrl + path and checks the
-        /// reply: return_code, its sign, result_code. errMsg gets return_msg / err_code_des, text
+        /// reply: return_code, its sign, result_code. errMsg gets return_msg / err_code_des, replyText
         /// the raw reply when the call fails.
         /// </summary>
-        internal static bool Call(out string errMsg, out string text, string path, WxPayData data, string certificatePath, out WxPayData reply)
+        internal static bool Call(out string errMsg, out string replyText, string path, WxPayData data, string certificatePath, out WxPayData reply)
         {
             errMsg = string.Empty;
-            text = string.Empty;
+            replyText = string.Empty;
             reply = new WxPayData();
             data.SetValue("appid", ConfigurationManager.AppSettings["appId"]);
             if (data.GetValue("mch_id").Length == 0)
@@ -268,7 +268,7 @@ namespace WeChatProc.WeChatMsg
             if (failure != null)
             {
                 errMsg = failure.Length > 0 ? failure : "微信支付处理失败";
-                text = response;
+                replyText = response;
                 CommonFunction.InterfaceLog.Error("WeChatPay", path, request, response);
                 return false;
             }
